@@ -211,7 +211,7 @@ namespace TalleZa.Packages.Dispatch
         Stons.MenuCommands[8199].Visible = false;
         Stons.MenuCommands[8213].Visible = false;
 
-        if (selectedNode.ItemType == ProjectItemType.File_Item || selectedNode.ItemType == ProjectItemType.Directory) {
+        if (selectedNode.ItemType == ProjectItemType.File || selectedNode.ItemType == ProjectItemType.Directory) {
           // For files the main group is hidden, but the menu may still open for the remote-items
           // group.
           show = false;

@@ -378,7 +378,7 @@ namespace TalleZa.Packages.Dispatch {
   #endregion Functions - string manipulation
 
   /// <summary>
-  /// Both paths are lower-cased, and a trailing backslash is required, so "c:\web" does not contain
+  /// Both paths are lower-cased, and a trailing separator is required, so "c:\web" does not contain
   /// "c:\website".
   /// </summary>
   public static bool IsUnderNode(string parentPath, string childPath) {
@@ -387,7 +387,7 @@ namespace TalleZa.Packages.Dispatch {
    if (parentPath == childPath)
     return true;
    else
-    return childPath.StartsWith(parentPath + "\\");
+    return childPath.StartsWith(parentPath + Path.DirectorySeparatorChar);
   }
 
 
@@ -898,7 +898,7 @@ namespace TalleZa.Packages.Dispatch {
   /// <param name="project">EnvDTE Project</param>
   internal static string GetProjectPath(EnvDTE.Project project) {
    try {
-    return project.Properties.Item("Fullpath").Value.ToString().TrimEnd("\\".ToCharArray());
+    return project.Properties.Item("Fullpath").Value.ToString().TrimEnd(Path.DirectorySeparatorChar);
    }
    catch (Exception) {
     //probably cpp project

@@ -5,6 +5,12 @@ namespace TalleZa.Packages.Dispatch
 	/// </summary>
 	public enum ItemStatus {
 		/// <summary>
+		/// The item has not been compared with the server yet; the first value, so every new
+		/// remote item starts as New.
+		/// </summary>
+		New,
+
+		/// <summary>
 		/// The item does not exist remotely, but does exist locally.
 		/// </summary>
 		ExistsLocallyNotRemotely,

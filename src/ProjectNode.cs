@@ -320,7 +320,7 @@ namespace TalleZa.Packages.Dispatch
             foreach (KeyValuePair<string, ProjectItemNode> kvp in nodeCache)
             {
                 bool setChecked = false;
-                if (IsHidden(kvp.Key) || !ItemExists(kvp.Key) || DoIgnore(kvp.Key))
+                if (IsHidden(kvp.Value.LocalPath) || !ItemExists(kvp.Value.LocalPath) || DoIgnore(kvp.Value.LocalPath))
                 {
                     setChecked = true;
                 }
@@ -949,14 +949,15 @@ namespace TalleZa.Packages.Dispatch
                 localPath = Functions.TrimStart(remotePath, this.deployConfig.FtpRemotePath);
 
             // With LocalMonitorPath "c:\site" and FtpRemotePath "/www", taking the prefix off
-            // "/www/css/a.css" leaves "/css/a.css". TrimStart only strips backslashes, so the join
-            // gives "c:\site\/css/a.css". That is why "\/" is folded before the other slashes. The
-            // trailing backslash is trimmed so the remote root "/www" maps to "c:\site", the same
-            // form the nodeCache keys use.
-            localPath = this.deployConfig.LocalMonitorPath + "\\" + localPath.TrimStart("\\".ToCharArray());
-            localPath = localPath.Replace(@"\/", @"\")
-                .Replace("/", @"\")
-                .TrimEnd("\\".ToCharArray());
+            // "/www/css/a.css" leaves "/css/a.css". TrimStart only strips the local separator, so
+            // the join gives "c:\site\/css/a.css". That is why "\/" is folded before the other
+            // slashes. The trailing separator is trimmed so the remote root "/www" maps to
+            // "c:\site", the same form the nodeCache keys use.
+            string sep = Path.DirectorySeparatorChar.ToString();
+            localPath = this.deployConfig.LocalMonitorPath + sep + localPath.TrimStart(sep.ToCharArray());
+            localPath = localPath.Replace(sep + "/", sep)
+                .Replace("/", sep)
+                .TrimEnd(sep.ToCharArray());
 
             return localPath;
         }
@@ -1014,11 +1015,13 @@ namespace TalleZa.Packages.Dispatch
         public bool DoIgnore(string path)
         {
             bool doIgnore = false;
-            // Only an existing folder gets the trailing backslash, so a deleted folder no longer
+            // Only an existing folder gets the trailing separator, so a deleted folder no longer
             // matches folder patterns such as "*\obj\*". Internal filters are tried first, then
             // the config's; deployConfig must not be null. Both sides are compared in lower case.
-            if (Directory.Exists(path) && !path.EndsWith("\\"))
-                path += "\\";
+            if (Directory.Exists(path) && !path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                path += Path.DirectorySeparatorChar;
+            // The filters are written with "\", so the path is compared in that form too.
+            path = path.Replace(Path.DirectorySeparatorChar, '\\');
 
             foreach (string ignoreItem in this.internalFilters)
             {
@@ -1582,16 +1585,16 @@ namespace TalleZa.Packages.Dispatch
                     {
                         p = Functions.TrimStart(p, this.deployConfig.FtpRemotePath);
                     }
-                    p = p.Replace("/", @"\");
-                    if(p.StartsWith(@"\"))
+                    p = p.Replace('/', Path.DirectorySeparatorChar);
+                    if(p.StartsWith(Path.DirectorySeparatorChar.ToString()))
                         p = p.Substring(1);
 
                     string absFile = Path.Combine(this.DeployConfig.LocalMonitorPath, p);
 
                     if (!string.IsNullOrEmpty(this.deployConfig.FtpRemotePath))
                     {
-                        string prepath = Functions.TrimStart(p, this.deployConfig.FtpRemotePath).Replace("/", @"\");
-                        if (prepath.StartsWith(@"\")) prepath = prepath.Substring(1);
+                        string prepath = Functions.TrimStart(p, this.deployConfig.FtpRemotePath).Replace('/', Path.DirectorySeparatorChar);
+                        if (prepath.StartsWith(Path.DirectorySeparatorChar.ToString())) prepath = prepath.Substring(1);
                         absFile = Path.Combine(this.DeployConfig.LocalMonitorPath, prepath);
                     }
 

@@ -1,0 +1,123 @@
+namespace TalleZa.Packages.Dispatch.DispatchASP.net {
+    using System;
+    using System.ComponentModel;
+    using System.Diagnostics;
+    using System.Threading;
+    using System.Web.Services;
+    using System.Web.Services.Protocols;
+
+    /// <summary>
+    /// Client of the maker's web service (DispatchService.asmx), in the shape of a generated
+    /// web-reference proxy. The address comes from the user settings (Settings.WebServiceUrl).
+    /// </summary>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.312")]
+    [DebuggerStepThrough()]
+    [DesignerCategory("code")]
+    [WebServiceBinding(Name = "DispatchServiceSoap", Namespace = DispatchService.ServiceNamespace)]
+    public partial class DispatchService : SoapHttpClientProtocol {
+
+        /// <summary>
+        /// XML namespace of the service's messages.
+        /// </summary>
+        public const string ServiceNamespace = "http://www.product-site.example/webservices/";
+
+        private SendOrPostCallback SendBugReportOperationCompleted;
+
+        /// <summary>
+        /// Creates the client for the service address in the settings.
+        /// </summary>
+        public DispatchService() {
+            this.Url = Stons.Settings.WebServiceUrl;
+        }
+
+        /// <summary>
+        /// Raised when a call started with SendBugReportAsync completes.
+        /// </summary>
+        public event SendBugReportCompletedEventHandler SendBugReportCompleted;
+
+        /// <summary>
+        /// Sends a bug report; returns whether the service accepted it.
+        /// </summary>
+        [SoapDocumentMethod(ServiceNamespace + "SendBugReport", RequestNamespace = ServiceNamespace, ResponseNamespace = ServiceNamespace, Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public bool SendBugReport(string name, string email, string version, string description, string exception) {
+            object[] results = this.Invoke("SendBugReport", new object[] { name, email, version, description, exception });
+            return ((bool)(results[0]));
+        }
+
+        /// <summary>
+        /// Sends a bug report without waiting; SendBugReportCompleted reports the result.
+        /// </summary>
+        public void SendBugReportAsync(string name, string email, string version, string description, string exception) {
+            this.SendBugReportAsync(name, email, version, description, exception, null);
+        }
+
+        /// <summary>
+        /// Sends a bug report without waiting; SendBugReportCompleted reports the result with this userState.
+        /// </summary>
+        public void SendBugReportAsync(string name, string email, string version, string description, string exception, object userState) {
+            if ((this.SendBugReportOperationCompleted == null)) {
+                this.SendBugReportOperationCompleted = new SendOrPostCallback(this.OnSendBugReportOperationCompleted);
+            }
+            this.InvokeAsync("SendBugReport", new object[] { name, email, version, description, exception }, this.SendBugReportOperationCompleted, userState);
+        }
+
+        private void OnSendBugReportOperationCompleted(object arg) {
+            if ((this.SendBugReportCompleted != null)) {
+                InvokeCompletedEventArgs invokeArgs = ((InvokeCompletedEventArgs)(arg));
+                this.SendBugReportCompleted(this, new SendBugReportCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+    }
+
+    /// <summary>
+    /// Result of an asynchronous SendBugReport call.
+    /// </summary>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.312")]
+    [DebuggerStepThrough()]
+    [DesignerCategory("code")]
+    public partial class SendBugReportCompletedEventArgs : AsyncCompletedEventArgs {
+
+        private object[] results;
+
+        internal SendBugReportCompletedEventArgs(object[] results, Exception exception, bool cancelled, object userState) :
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+
+        /// <summary>
+        /// Whether the service accepted the report; throws the call's error, if any.
+        /// </summary>
+        public bool Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((bool)(this.results[0]));
+            }
+        }
+    }
+
+    /// <summary>
+    /// Result of an asynchronous SendLicenseKeyByEmail call.
+    /// </summary>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.312")]
+    [DebuggerStepThrough()]
+    [DesignerCategory("code")]
+    public partial class SendLicenseKeyByEmailCompletedEventArgs : AsyncCompletedEventArgs {
+
+        private object[] results;
+
+        internal SendLicenseKeyByEmailCompletedEventArgs(object[] results, Exception exception, bool cancelled, object userState) :
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+
+        /// <summary>
+        /// Whether the service sent the mail; throws the call's error, if any.
+        /// </summary>
+        public bool Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((bool)(this.results[0]));
+            }
+        }
+    }
+}

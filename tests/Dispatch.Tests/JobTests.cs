@@ -1,0 +1,448 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.VisualStudio.Shell.Interop;
+using Xunit;
+
+namespace TalleZa.Packages.Dispatch.Tests
+{
+    /// <summary>
+    /// One test a job, each through the package as the host joins it: a menu command invoked as the
+    /// host's menus do, then the result checked on disk, on the FTP server, in the tree or in the
+    /// Output pane.
+    /// </summary>
+    [Collection("Host")]
+    public class JobTests
+    {
+        private readonly HostFixture f;
+
+        public JobTests(HostFixture fixture)
+        {
+            this.f = fixture;
+        }
+
+        private ProjectItemNode Root
+        {
+            get { return this.f.Host.Invoke(() => this.f.Project.Root); }
+        }
+
+        private DeployConfig Config
+        {
+            get { return this.f.Host.Invoke(() => this.f.Project.DeployConfig); }
+        }
+
+        /// <summary>Shows the remote items of the site with one remote-only file, and selects that file's node.</summary>
+        private ProjectItemNode ShowRemoteOnly(string name)
+        {
+            File.WriteAllText(this.f.Remote(name), "remote " + name);
+            this.f.Select(this.Root);
+            this.f.Run(8233);
+            this.f.Run(8229);
+            ProjectItemNode node = this.f.Node(name);
+            Assert.NotNull(node);
+            this.f.Select(node);
+            return node;
+        }
+
+        private void HideRemote()
+        {
+            this.f.Select(this.Root);
+            this.f.Run(8240);
+        }
+
+        [Fact]
+        public void OpenWindowShowsTheHiddenToolWindow()
+        {
+            IVsWindowFrame frame = this.f.Host.Invoke(() => (IVsWindowFrame)Stons.ToolWindowPane.Frame);
+            this.f.Host.Invoke(() => frame.Hide());
+            Assert.False(this.f.Host.Invoke(() => Stons.SolutionControl.Visible));
+            this.f.Run(8209);
+            Assert.True(this.f.Host.Invoke(() => Stons.SolutionControl.Visible));
+        }
+
+        [Fact]
+        public void RefreshLoadsTheSolutionsWebProjects()
+        {
+            this.f.Host.Invoke(() => Stons.SolutionControl.SolutionTree.Nodes.Clear());
+            this.f.Run(8197);
+            TreeNode solution = this.f.Host.Invoke(() => Stons.SolutionControl.SolutionTree.Nodes[0]);
+            Assert.Equal("Site", this.f.Host.Invoke(() => solution.Nodes.Cast<TreeNode>().Single().Text));
+            Assert.NotNull(this.f.Node("css/site.css"));
+        }
+
+        [Fact]
+        public void EditDeployConfigSavesTheFormToDeployConfig()
+        {
+            this.f.Select(this.Root);
+            var answered = this.f.Answer(form => form is ProjectConfigForm, form =>
+            {
+                ((ProjectConfigForm)form).numTimeout.Value = 33;
+                ((ProjectConfigForm)form).btnOK.PerformClick();
+            });
+            this.f.Run(8200);
+            Assert.NotNull(answered.Result);
+            Assert.Equal(33, DeployConfig.Load(Path.Combine(this.f.SiteDir, "deploy.config")).FtpTimeout);
+        }
+
+        [Fact]
+        public void UploadSendsCheckedItemsWithTheirGroupAndReplacements()
+        {
+            this.f.Host.Invoke(() => this.Config.StringReplacements.Add(new StringReplacement { FilePattern = "Web.config", LookFor = "DEV", ReplaceWith = "PROD" }));
+            try
+            {
+                this.f.CheckOnly("Default.aspx", "Web.config");
+                this.f.Run(8194);
+            }
+            finally
+            {
+                this.f.Host.Invoke(() => this.Config.StringReplacements.Clear());
+            }
+            Assert.Equal("<%@ Page %>", File.ReadAllText(this.f.Remote("Default.aspx")));
+            Assert.True(File.Exists(this.f.Remote("Default.aspx.cs")));
+            Assert.Contains("PROD", File.ReadAllText(this.f.Remote("Web.config")));
+            Assert.Contains("DEV", File.ReadAllText(Path.Combine(this.f.SiteDir, "Web.config")));
+            Assert.False(this.f.IsChecked("Default.aspx"));
+        }
+
+        [Fact]
+        public void UploadSelectedItemSendsTheSolutionExplorerSelection()
+        {
+            File.Delete(this.f.Remote("css/site.css"));
+            this.f.Host.SelectInSolutionExplorer(Path.Combine(this.f.SiteDir, "css/site.css"));
+            Assert.True(this.f.Host.Invoke(() => { int status = Stons.MenuCommands[8210].OleStatus; return Stons.MenuCommands[8210].Visible; }));
+            this.f.Run(8210);
+            Assert.Equal("body { color: red; }", File.ReadAllText(this.f.Remote("css/site.css")));
+        }
+
+        [Fact]
+        public void CompareWithLastUploadChecksFilesWrittenSince()
+        {
+            this.f.CheckOnly("Default.aspx", "css/site.css");
+            this.f.Run(8194);
+            this.f.CheckOnly();
+            File.SetLastWriteTime(Path.Combine(this.f.SiteDir, "css/site.css"), DateTime.Now.AddMinutes(5));
+            this.f.Select(this.Root);
+            this.f.Run(8196);
+            Assert.True(this.f.IsChecked("css/site.css"));
+            Assert.False(this.f.IsChecked("Default.aspx"));
+        }
+
+        [Fact]
+        public void CompareWithServerUnchecksUpToDateFiles()
+        {
+            this.f.CheckOnly("Default.aspx", "css/site.css");
+            this.f.Run(8194);
+            File.SetLastWriteTime(Path.Combine(this.f.SiteDir, "css/site.css"), DateTime.Now.AddMinutes(5));
+            this.f.CheckOnly();
+            this.f.Select(this.Root);
+            this.f.Run(8195);
+            Assert.True(this.f.IsChecked("css/site.css"));
+            Assert.False(this.f.IsChecked("Default.aspx"));
+        }
+
+        [Fact]
+        public void ResetLocalTimesLogsEveryItemAsUploadedNow()
+        {
+            DateTime start = DateTime.Now.AddSeconds(-1);
+            this.f.CheckOnly("Default.aspx");
+            this.f.Select(this.Root);
+            this.f.Run(8199);
+            DeployConfig saved = DeployConfig.Load(Path.Combine(this.f.SiteDir, "deploy.config"));
+            Assert.True(saved.UploadLog[Path.Combine("/css", "site.css").Replace('/', Path.DirectorySeparatorChar)] >= start);
+            Assert.False(this.f.IsChecked("Default.aspx"));
+        }
+
+        [Fact]
+        public void ToggleAutoUncheckFlipsTheSavedSetting()
+        {
+            bool before = this.Config.UncheckUploadedFiles;
+            this.f.Select(this.Root);
+            this.f.Run(8213);
+            Assert.Equal(!before, DeployConfig.Load(Path.Combine(this.f.SiteDir, "deploy.config")).UncheckUploadedFiles);
+            this.f.Run(8213);
+            Assert.Equal(before, this.Config.UncheckUploadedFiles);
+        }
+
+        [Fact]
+        public void LinearViewListsTheCheckedItems()
+        {
+            this.f.CheckOnly("css/site.css");
+            this.f.Run(8212);
+            try
+            {
+                Assert.False(this.f.Host.Invoke(() => Stons.SolutionControl.SplitContainer.Panel2Collapsed));
+                string[] items = this.f.Host.Invoke(() => Stons.SolutionControl.LinearTree.Nodes.Cast<TreeNode>()
+                    .SelectMany(p => p.Nodes.Cast<TreeNode>()).Select(n => n.Text).ToArray());
+                Assert.Contains(items, t => t.Contains("site.css"));
+                Assert.DoesNotContain(items, t => t.Contains("Default.aspx"));
+            }
+            finally
+            {
+                this.f.Run(8212);
+            }
+            Assert.True(this.f.Host.Invoke(() => Stons.SolutionControl.SplitContainer.Panel2Collapsed));
+        }
+
+        [Fact]
+        public void StopEndsARunningUpload()
+        {
+            string path = this.f.Write("stopped.txt", "never sent");
+            try
+            {
+                Thread.Sleep(1500);
+                this.f.Host.Invoke(() => this.f.Project.RefreshNodes(true));
+                this.f.CheckOnly("stopped.txt");
+                // The UI thread stays busy while the upload starts, so the worker waits on its first
+                // call to it; Stop then ends the worker there.
+                this.f.Host.Invoke(() =>
+                {
+                    Stons.MenuCommands[8194].Invoke();
+                    Thread.Sleep(500);
+                    Stons.MenuCommands[8201].Invoke();
+                });
+                this.f.WaitForWorker();
+                Assert.True(this.f.Host.Invoke(() => Stons.SolutionControl.ThreadAborted));
+                Assert.False(File.Exists(this.f.Remote("stopped.txt")));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ShowRefreshAndHideRemoteItems()
+        {
+            ProjectItemNode node = this.ShowRemoteOnly("remote-only.txt");
+            try
+            {
+                Assert.Equal(ItemStatus.ExistsRemotelyNotLocally, this.f.Host.Invoke(() => node.RemoteItem.ItemStatus));
+                File.WriteAllText(this.f.Remote("later.txt"), "later");
+                this.f.Select(this.Root);
+                this.f.Run(8229);
+                Assert.NotNull(this.f.Node("later.txt"));
+                this.HideRemote();
+                Assert.Null(this.f.Host.Invoke(() => node.TreeView));
+            }
+            finally
+            {
+                File.Delete(this.f.Remote("remote-only.txt"));
+                File.Delete(this.f.Remote("later.txt"));
+            }
+        }
+
+        [Fact]
+        public void DownloadFetchesTheRemoteItem()
+        {
+            this.ShowRemoteOnly("fetch.txt");
+            string local = Path.Combine(this.f.SiteDir, "fetch.txt");
+            try
+            {
+                this.f.Run(8230);
+                Assert.Equal("remote fetch.txt", File.ReadAllText(local));
+            }
+            finally
+            {
+                this.HideRemote();
+                File.Delete(local);
+                File.Delete(this.f.Remote("fetch.txt"));
+            }
+        }
+
+        [Fact]
+        public void DeleteRemovesTheRemoteItemAfterConfirming()
+        {
+            this.ShowRemoteOnly("doomed.txt");
+            var confirmed = this.f.AnswerMessageBox(DialogResult.Yes);
+            this.f.Run(8232);
+            Assert.Contains("Delete", confirmed.Result);
+            Assert.False(File.Exists(this.f.Remote("doomed.txt")));
+            this.HideRemote();
+        }
+
+        [Fact]
+        public void RenameRenamesTheRemoteItem()
+        {
+            ProjectItemNode node = this.ShowRemoteOnly("old-name.txt");
+            try
+            {
+                this.f.Host.Invoke(() =>
+                {
+                    Stons.MenuCommands[8231].Invoke();
+                    node.EndEdit(true);
+                    // What the tree raises when the user ends the edit with a new name.
+                    typeof(TreeView).GetMethod("OnAfterLabelEdit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                        .Invoke(Stons.SolutionControl.SolutionTree, new object[] { new NodeLabelEditEventArgs(node, "new-name.txt") });
+                });
+                this.f.WaitForWorker();
+                Assert.True(File.Exists(this.f.Remote("new-name.txt")));
+                Assert.False(File.Exists(this.f.Remote("old-name.txt")));
+            }
+            finally
+            {
+                this.HideRemote();
+                File.Delete(this.f.Remote("old-name.txt"));
+                File.Delete(this.f.Remote("new-name.txt"));
+            }
+        }
+
+        [Fact]
+        public void OptionsPageSavesTheSettings()
+        {
+            bool before = this.f.Host.Invoke(() => Stons.Settings.ShowTimeStampOutput);
+            var answered = this.f.Answer(form => form.Name == "ToolsOptions", form =>
+            {
+                PropertyGrid grid = form.Controls.OfType<PropertyGrid>().Single();
+                ((OptionsPage)grid.SelectedObject).ShowTimeStampOutput = !before;
+                form.AcceptButton.PerformClick();
+            });
+            this.f.Run(8228);
+            Assert.NotNull(answered.Result);
+            Assert.Equal(!before, Settings.Load().ShowTimeStampOutput);
+            this.f.Host.Invoke(() => { Stons.Settings.ShowTimeStampOutput = before; Stons.Settings.Save(); });
+        }
+
+        [Fact]
+        public void AboutShowsTheVersion()
+        {
+            var answered = this.f.Answer(form => form is AboutForm, form =>
+            {
+                Assert.Contains(Functions.GetVersion(), ((AboutForm)form).lblVersion.Text);
+                form.Close();
+            });
+            this.f.Run(8215);
+            Assert.NotNull(answered.Result);
+        }
+
+        [Fact]
+        public void HelpOpensTheHelpAddress()
+        {
+            string marker = Path.Combine(this.f.Root, "help-opened");
+            string script = Path.Combine(this.f.Root, "help.sh");
+            File.WriteAllText(script, "#!/bin/sh\ntouch " + marker + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+            string before = Stons.HelpUrl;
+            Stons.HelpUrl = script;
+            try
+            {
+                this.f.Run(8226);
+                for (int i = 0; i < 50 && !File.Exists(marker); i++)
+                    Thread.Sleep(100);
+                Assert.True(File.Exists(marker));
+            }
+            finally
+            {
+                Stons.HelpUrl = before;
+            }
+        }
+
+        [Fact]
+        public void CheckForUpdateReportsANewerVersion()
+        {
+            HttpListener server = new HttpListener();
+            int port = new Random().Next(20000, 40000);
+            server.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+            server.Start();
+            server.BeginGetContext(r =>
+            {
+                HttpListenerContext c = server.EndGetContext(r);
+                byte[] body = Encoding.UTF8.GetBytes("<VersionConfig><Version>99.0.0.0</Version><InstallerUrl>http://127.0.0.1/none.msi</InstallerUrl></VersionConfig>");
+                c.Response.OutputStream.Write(body, 0, body.Length);
+                c.Response.Close();
+            }, null);
+            string before = Stons.UpdateConfigUrl;
+            Stons.UpdateConfigUrl = string.Format("http://127.0.0.1:{0}/version.xml", port);
+            try
+            {
+                var asked = this.f.AnswerMessageBox(DialogResult.No);
+                this.f.Run(8217);
+                Assert.Contains("99.0.0.0", asked.Result);
+            }
+            finally
+            {
+                Stons.UpdateConfigUrl = before;
+                server.Close();
+            }
+        }
+
+        [Fact]
+        public void ReportBugDeliversTheReport()
+        {
+            var arrived = this.f.AnswerMessageBox(DialogResult.OK);
+            var sent = this.f.Answer(form => form is BugReportForm, form =>
+            {
+                BugReportForm bug = (BugReportForm)form;
+                bug.txtEmail.Text = "user@example.com";
+                bug.txtDescription.Text = "The upload hangs";
+                bug.btnSend.PerformClick();
+            });
+            this.f.Run(8224);
+            Assert.NotNull(sent.Result);
+            Assert.NotNull(arrived.Result);
+            Assert.Contains("The upload hangs", File.ReadAllText(this.f.ReportsFile));
+        }
+
+        [Fact]
+        public void LicenceKeyIsRefusedAndThePackageStaysDisabled()
+        {
+            this.f.Host.Invoke(() => Stons.Package.InvalidateDueToLicensing());
+            try
+            {
+                var refused = this.f.AnswerMessageBox(DialogResult.OK);
+                var entered = this.f.Answer(form => form is LicenseKeyForm, form =>
+                {
+                    ((LicenseKeyForm)form).txtKey.Text = "ABCD-EFGH-IJKL-MNOP";
+                    ((LicenseKeyForm)form).btnOK.PerformClick();
+                    refused.Wait();
+                    form.Close();
+                });
+                this.f.Run(8227);
+                Assert.NotNull(entered.Result);
+                Assert.Contains("not valid", refused.Result);
+                Assert.False(this.f.Host.Invoke(() => Stons.Package.Enabled));
+                Assert.True(this.f.Host.Invoke(() => Stons.SolutionControl.LicensePanel.Visible));
+                Assert.False(this.f.Host.Invoke(() => Stons.MenuCommands[8194].Enabled));
+            }
+            finally
+            {
+                this.f.Host.Invoke(() => Stons.Package.Load(true));
+            }
+        }
+
+        [Fact]
+        public void TrackChangedItemsChecksAWrittenFile()
+        {
+            this.f.CheckOnly();
+            File.AppendAllText(Path.Combine(this.f.SiteDir, "css/site.css"), " ");
+            for (int i = 0; i < 50 && !this.f.IsChecked("css/site.css"); i++)
+                Thread.Sleep(100);
+            Assert.True(this.f.IsChecked("css/site.css"));
+        }
+
+        [Fact]
+        public void ItemsAddedAndRemovedInTheHostRefreshTheTree()
+        {
+            string path = this.f.Write("added.txt", "new");
+            for (int i = 0; i < 50 && this.f.Node("added.txt") == null; i++)
+                Thread.Sleep(100);
+            Assert.NotNull(this.f.Node("added.txt"));
+            File.Delete(path);
+            for (int i = 0; i < 50 && this.f.Node("added.txt") != null; i++)
+                Thread.Sleep(100);
+            Assert.Null(this.f.Node("added.txt"));
+        }
+
+        [Fact]
+        public void ShowSolutionExplorerFocusesIt()
+        {
+            Control explorer = this.f.Host.Invoke(() => this.f.Host.MainWindow.Controls.Find("SolutionExplorer", true).Single());
+            this.f.Host.Invoke(() => Stons.SolutionControl.SolutionTree.Focus());
+            this.f.Run(8242);
+            Assert.True(this.f.Host.Invoke(() => explorer.Focused));
+        }
+    }
+}
