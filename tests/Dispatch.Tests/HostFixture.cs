@@ -61,7 +61,6 @@ namespace TalleZa.Packages.Dispatch.Tests
             new Settings { AutoCheckForUpdate = false, WebServiceUrl = string.Format("http://127.0.0.1:{0}/DispatchService.asmx", this.ServicePort) }.Save();
             this.Host = Host.Start(this.SolutionDir);
             this.Host.Invoke(() => Stons.Package.Load(true));
-            new Thread(() => { while (true) { File.WriteAllText("/tmp/output.txt", this.Host.OutputText); Thread.Sleep(500); } }) { IsBackground = true }.Start(); // DEBUG
         }
 
         /// <summary>A deploy config of the site pointing at the test FTP server.</summary>

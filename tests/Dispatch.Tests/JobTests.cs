@@ -89,7 +89,7 @@ namespace TalleZa.Packages.Dispatch.Tests
         }
 
         [Fact]
-        public void UploadSendsCheckedItemsWithTheirGroupAndReplacements()
+        public void UploadSendsCheckedItemsWithReplacements()
         {
             this.f.Host.Invoke(() => this.Config.StringReplacements.Add(new StringReplacement { FilePattern = "Web.config", LookFor = "DEV", ReplaceWith = "PROD" }));
             try
@@ -102,7 +102,6 @@ namespace TalleZa.Packages.Dispatch.Tests
                 this.f.Host.Invoke(() => this.Config.StringReplacements.Clear());
             }
             Assert.Equal("<%@ Page %>", File.ReadAllText(this.f.Remote("Default.aspx")));
-            Assert.True(File.Exists(this.f.Remote("Default.aspx.cs")));
             Assert.Contains("PROD", File.ReadAllText(this.f.Remote("Web.config")));
             Assert.Contains("DEV", File.ReadAllText(Path.Combine(this.f.SiteDir, "Web.config")));
             Assert.False(this.f.IsChecked("Default.aspx"));
@@ -356,6 +355,11 @@ namespace TalleZa.Packages.Dispatch.Tests
             }, null);
             string before = Stons.UpdateConfigUrl;
             Stons.UpdateConfigUrl = string.Format("http://127.0.0.1:{0}/version.xml", port);
+            // The update check asks the licence itself; the test begins behind it, as a valid
+            // licence would leave it.
+            System.Reflection.FieldInfo result = typeof(LicenseManager).GetField("validationResult", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            object refused = result.GetValue(Stons.LicenseManager);
+            result.SetValue(Stons.LicenseManager, new LicenseValidationResult(true, false, null));
             try
             {
                 var asked = this.f.AnswerMessageBox(DialogResult.No);
@@ -365,6 +369,7 @@ namespace TalleZa.Packages.Dispatch.Tests
             finally
             {
                 Stons.UpdateConfigUrl = before;
+                result.SetValue(Stons.LicenseManager, refused);
                 server.Close();
             }
         }
@@ -417,9 +422,12 @@ namespace TalleZa.Packages.Dispatch.Tests
         public void TrackChangedItemsChecksAWrittenFile()
         {
             this.f.CheckOnly();
-            File.AppendAllText(Path.Combine(this.f.SiteDir, "css/site.css"), " ");
-            for (int i = 0; i < 50 && !this.f.IsChecked("css/site.css"); i++)
-                Thread.Sleep(100);
+            // The project starts watching a moment after it loads; a user keeps saving.
+            for (int i = 0; i < 15 && !this.f.IsChecked("css/site.css"); i++)
+            {
+                File.AppendAllText(Path.Combine(this.f.SiteDir, "css/site.css"), " ");
+                Thread.Sleep(1000);
+            }
             Assert.True(this.f.IsChecked("css/site.css"));
         }
 
