@@ -78,13 +78,16 @@ namespace TalleZa.Packages.Dispatch.Tests
         public void EditDeployConfigSavesTheFormToDeployConfig()
         {
             this.f.Select(this.Root);
+            var tested = this.f.AnswerMessageBox(DialogResult.OK);
             var answered = this.f.Answer(form => form is ProjectConfigForm, form =>
             {
                 ((ProjectConfigForm)form).numTimeout.Value = 33;
+                ((ProjectConfigForm)form).btnTest.PerformClick();
                 ((ProjectConfigForm)form).btnOK.PerformClick();
             });
             this.f.Run(8200);
             Assert.NotNull(answered.Result);
+            Assert.Contains("successful", tested.Result);
             Assert.Equal(33, DeployConfig.Load(Path.Combine(this.f.SiteDir, "deploy.config")).FtpTimeout);
         }
 
@@ -389,6 +392,24 @@ namespace TalleZa.Packages.Dispatch.Tests
             Assert.NotNull(sent.Result);
             Assert.NotNull(arrived.Result);
             Assert.Contains("The upload hangs", File.ReadAllText(this.f.ReportsFile));
+        }
+
+        [Fact]
+        public void TracedErrorIsReportedOnTheUsersBehalf()
+        {
+            this.f.Host.Invoke(() => { Stons.Settings.AutoSubmitErrorReports = true; Stons.Settings.BugReportEmail = "user@example.com"; });
+            try
+            {
+                var told = this.f.AnswerMessageBox(DialogResult.OK);
+                this.f.Host.Invoke(() => Functions.TraceError("Uploading", new InvalidOperationException("disk on fire"), true));
+                Assert.Contains("on your behalf", told.Result);
+                Assert.Contains("disk on fire", File.ReadAllText(this.f.ReportsFile));
+                Assert.Contains("disk on fire", this.f.Host.OutputText);
+            }
+            finally
+            {
+                this.f.Host.Invoke(() => Stons.Settings.AutoSubmitErrorReports = false);
+            }
         }
 
         [Fact]
