@@ -2573,9 +2573,9 @@ namespace TalleZa.Packages.Dispatch
                         // and the fetch still counts as a success.
                         foreach (ProjectItemNode childNode in this.nodeCache.Values)
                         {
-                            if (Functions.IsUnderNode(workingDir, childNode.LocalPath))
+                            if (Functions.IsUnderNode(GetLocalFromRemotePath(workingDir), childNode.LocalPath))
                             {
-                                RemoteItem dir = RemoteItemFromRemotePath(workingDir);
+                                RemoteItem dir = RemoteItemFromRemotePath(GetRemoteFromLocalPath(childNode.LocalPath, true));
                                 dir.ItemStatus = ItemStatus.ExistsLocallyNotRemotely;
                                 dir.Verified = true;
                                 items.Add(dir.LocalPath.ToLower(), dir);
