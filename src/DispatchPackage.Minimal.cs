@@ -30,8 +30,9 @@ namespace TalleZa.Packages.Dispatch
             Stons.Events.Opened += new _dispSolutionEvents_OpenedEventHandler(this.SolutionEvents_Opened);
             Stons.Events.ProjectAdded += new _dispSolutionEvents_ProjectAddedEventHandler(this.SolutionEvents_ProjectAdded);
 
-            // Registered after the handlers above, so they run once the package is initialised:
-            // the window and menus follow whether the loaded solution holds web projects.
+            // Registered after the handlers above, which initialise the package first: the window
+            // and menus follow whether the loaded solution holds web projects, licensed or not
+            // (SolutionControl.Initialize does the same only once the package is loaded).
             Stons.Events.Opened += new _dispSolutionEvents_OpenedEventHandler(Functions.EnsureVisibilityBasedOnLoadedProjects);
             Stons.Events.ProjectAdded += delegate(Project project) { Functions.EnsureVisibilityBasedOnLoadedProjects(); };
 

@@ -1,7 +1,6 @@
 namespace TalleZa.Packages.Dispatch
 {
     using System;
-    using System.Diagnostics;
     using System.Windows.Forms;
 
     /// <summary>
@@ -30,7 +29,7 @@ namespace TalleZa.Packages.Dispatch
 
         private void lnkPurchase_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            Process.Start(Stons.PurchaseUrl);
+            SolutionControl.OpenUrl(Stons.PurchaseUrl);
         }
     }
 }

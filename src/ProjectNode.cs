@@ -2571,9 +2571,10 @@ namespace TalleZa.Packages.Dispatch
                         // A 550 reply while nothing has been gathered yet means the folder is
                         // missing on the server. Local items under it are recorded as local-only,
                         // and the fetch still counts as a success.
+                        string localDir = GetLocalFromRemotePath(workingDir);
                         foreach (ProjectItemNode childNode in this.nodeCache.Values)
                         {
-                            if (Functions.IsUnderNode(GetLocalFromRemotePath(workingDir), childNode.LocalPath))
+                            if (Functions.IsUnderNode(localDir, childNode.LocalPath))
                             {
                                 RemoteItem dir = RemoteItemFromRemotePath(GetRemoteFromLocalPath(childNode.LocalPath, true));
                                 dir.ItemStatus = ItemStatus.ExistsLocallyNotRemotely;

@@ -586,7 +586,7 @@ namespace TalleZa.Packages.Dispatch
         }
 
         /// <summary>
-        /// Shows the given parts that are not empty (item, action, status, error), joined with " - ".
+        /// Shows the given parts that are not empty, as action - item - status - error.
         /// </summary>
         public void UpdateStatus(string item, string action, int progress, string status, string error)
         {
@@ -1315,7 +1315,7 @@ namespace TalleZa.Packages.Dispatch
             OpenUrl(Stons.PurchaseUrl);
         }
 
-        private static void OpenUrl(string url)
+        internal static void OpenUrl(string url)
         {
             try
             {

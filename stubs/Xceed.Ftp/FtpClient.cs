@@ -124,14 +124,7 @@ namespace Xceed.Ftp
         {
             this.session.Credentials = new NetworkCredential(userName, password);
             this.session.Quiet = true; // the session's own greeting repeats the one already reported
-            try
-            {
-                this.Run(delegate { this.session.Connect(); });
-            }
-            finally
-            {
-                this.session.Quiet = false;
-            }
+            this.Run(delegate { this.session.Connect(); });
         }
 
         /// <summary>Closes the connection.</summary>
@@ -337,7 +330,7 @@ namespace Xceed.Ftp
             /// <summary>True while Connect only reads the greeting.</summary>
             internal bool Probing;
 
-            /// <summary>True while replies are not reported (until the login starts).</summary>
+            /// <summary>True while Login reconnects, until the session authenticates: its greeting is not reported again.</summary>
             internal bool Quiet;
 
             protected override void Authenticate()

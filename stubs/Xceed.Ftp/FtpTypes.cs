@@ -146,11 +146,7 @@ namespace Xceed.Ftp
         public FtpReplyException(int code, string serverText)
             : base(string.Format("{0} {1} (reply code {0})", code, serverText))
         {
-            this.ReplyCode = code;
         }
-
-        /// <summary>The server's reply code.</summary>
-        public int ReplyCode { get; }
     }
 
     /// <summary>The connection could not be made or broke; the socket error is the inner exception.</summary>
