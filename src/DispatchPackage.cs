@@ -125,6 +125,7 @@ namespace TalleZa.Packages.Dispatch
         {
             //Stons values
             Stons.OutputPane = GetOutputPane();
+            DispatchWindowPane.outputWindowPane = Stons.OutputPane;
             Stons.Settings = Settings.Load();
             Stons.Shell = (IVsUIShell)this.GetService(typeof(IVsUIShell));
             Stons.MenuService = (OleMenuCommandService)GetService(typeof(IMenuCommandService));

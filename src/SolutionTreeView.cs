@@ -61,7 +61,7 @@ namespace TalleZa.Packages.Dispatch
         node = (ProjectItemNode)e.Node;
         // The colour is set before the base draw so that the base draw uses the grey text for
         // remote-only items.
-        if (node.RemoteItem != null && node.RemoteItem.ItemStatus == ItemStatus.ExistsRemotelyNotLocally) {
+        if (node.RemoteItem != null && node.RemoteItem.ItemStatus == ItemStatus.ExistsRemotelyNotLocally && e.Node.ForeColor != SystemColors.GrayText) {
           e.Node.ForeColor = SystemColors.GrayText;
         }
       }

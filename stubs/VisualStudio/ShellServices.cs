@@ -144,7 +144,7 @@ namespace VisualStudio
         public int OutputString(string pszOutputString) { this.window.AppendOutput(pszOutputString); return HResult.S_OK; }
         public int OutputStringThreadSafe(string pszOutputString) { return this.OutputString(pszOutputString); }
         public int Activate() { this.window.UI(() => this.window.ShowPanel(this.window.OutputPanel, true)); return HResult.S_OK; }
-        public int Hide() { return HResult.S_OK; }
+        public int Hide() { this.window.UI(() => this.window.ShowPanel(this.window.OutputPanel, false)); return HResult.S_OK; }
         public int Clear() { this.window.ClearOutput(); return HResult.S_OK; }
         public int GetName(ref string pbstrPaneName) { pbstrPaneName = this.name; return HResult.S_OK; }
         public int SetName(string pszPaneName) { this.name = pszPaneName; return HResult.S_OK; }

@@ -272,17 +272,19 @@ namespace TalleZa.Packages.Dispatch.Tests
             ProjectItemNode node = this.ShowRemoteOnly("old-name.txt");
             try
             {
-                this.f.Host.Invoke(() =>
+                // The new name typed in the tree's label editor, then the edit ended as Enter ends it.
+                IAsyncResult ended = this.f.Host.MainWindow.BeginInvoke(new MethodInvoker(() =>
                 {
                     Stons.MenuCommands[8231].Invoke();
-                    node.EndEdit(true);
-                    // What the tree raises when the user ends the edit with a new name.
-                    typeof(TreeView).GetMethod("OnAfterLabelEdit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                        .Invoke(Stons.SolutionControl.SolutionTree, new object[] { new NodeLabelEditEventArgs(node, "new-name.txt") });
-                });
+                    Stons.SolutionControl.SolutionTree.Controls.OfType<TextBox>().Single(t => t.Visible).Text = "new-name.txt";
+                    node.EndEdit(false);
+                }));
+                Assert.True(ended.AsyncWaitHandle.WaitOne(30000), "the label edit did not end");
+                this.f.Host.MainWindow.EndInvoke(ended);
                 this.f.WaitForWorker();
                 Assert.True(File.Exists(this.f.Remote("new-name.txt")));
                 Assert.False(File.Exists(this.f.Remote("old-name.txt")));
+                Assert.Equal("new-name.txt", this.f.Host.Invoke(() => node.Text));
             }
             finally
             {
