@@ -30,8 +30,6 @@ namespace VisualStudio
         public Solution Solution { get { return this.ide.Solution.Proxy; } }
         public Events Events { get { return this.events; } }
         public DTE Application { get { return this.Proxy; } }
-        public DTE DTE { get { return this.Proxy; } }
-        public string Name { get { return "Microsoft Visual Studio"; } }
 
         public void ExecuteCommand(string commandName, string commandArgs)
         {
@@ -97,11 +95,6 @@ namespace VisualStudio
 
         public Projects Projects { get { return this.ProjectsProxy; } }
         public string FullName { get { return this.open ? Path.Combine(this.Folder, Path.GetFileName(this.Folder) + ".sln") : ""; } }
-        public string FileName { get { return this.FullName; } }
-        public bool IsOpen { get { return this.open; } }
-        public int Count { get { return this.ProjectList.Count; } }
-        public Project Item(object index) { return this.ProjectsProxy.Item(index); }
-        public IEnumerator GetEnumerator() { return this.ProjectsProxy.GetEnumerator(); }
     }
 
     /// <summary>
@@ -131,18 +124,13 @@ namespace VisualStudio
         internal Project Proxy { get; }
 
         public string Name { get { return Path.GetFileName(this.Folder); } }
-        public string FullName { get { return this.IsWebSite ? this.Folder + Path.DirectorySeparatorChar : this.ProjectFile; } }
-        public string FileName { get { return this.FullName; } }
-        public string UniqueName { get { return this.IsWebSite ? this.FullName : Path.Combine(this.Name, Path.GetFileName(this.ProjectFile)); } }
-        public string Kind { get { return this.IsWebSite ? "{E24C65DC-7377-472b-9ABA-BC803B73C61A}" : "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}"; } }
         public object Object { get { return this.IsWebSite ? new WebSiteObject() : null; } }
         public object ExtenderNames { get { return this.IsWebSite ? new object[0] : new object[] { "WebApplication" }; } }
         public Properties Properties
         {
             get { return Forwarder.Wrap<Properties>(new Collection<PropertyObject, Property>(() => this.properties, p => p.Proxy, p => p.Name)); }
         }
-        public ProjectItems ProjectItems { get { return ProjectItemObject.ItemsOf(this.Folder, this.Proxy); } }
-        public bool Saved { get { return true; } }
+        public ProjectItems ProjectItems { get { return ProjectItemObject.ItemsOf(this.Folder); } }
     }
 
     internal sealed class WebSiteObject : VsWebSite.VSWebSite
@@ -167,20 +155,18 @@ namespace VisualStudio
     internal sealed class ProjectItemObject
     {
         private readonly string path;
-        private readonly Project project;
 
-        private ProjectItemObject(string path, Project project)
+        private ProjectItemObject(string path)
         {
             this.path = path;
-            this.project = project;
         }
 
         /// <summary>The items of folder <paramref name="folder"/>: its sub-folders, then its files (none for a file).</summary>
-        internal static ProjectItems ItemsOf(string folder, Project project)
+        internal static ProjectItems ItemsOf(string folder)
         {
             Func<IList<ProjectItemObject>> list = () => !Directory.Exists(folder) ? new List<ProjectItemObject>() : Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.OrdinalIgnoreCase)
                 .Concat(Directory.GetFiles(folder).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
-                .Select(p => new ProjectItemObject(p, project)).ToList();
+                .Select(p => new ProjectItemObject(p)).ToList();
             return Forwarder.Wrap<ProjectItems>(new Collection<ProjectItemObject, ProjectItem>(list, i => Forwarder.Wrap<ProjectItem>(i), i => i.Name));
         }
 
@@ -189,9 +175,7 @@ namespace VisualStudio
         public string Name { get { return Path.GetFileName(this.path); } }
         public string get_FileNames(short index) { return this.IsFolder ? this.path + Path.DirectorySeparatorChar : this.path; }
         public short FileCount { get { return 1; } }
-        public string Kind { get { return this.IsFolder ? Constants.vsProjectItemKindPhysicalFolder : Constants.vsProjectItemKindPhysicalFile; } }
-        public Project ContainingProject { get { return this.project; } }
-        public ProjectItems ProjectItems { get { return ItemsOf(this.path, this.project); } }
+        public ProjectItems ProjectItems { get { return ItemsOf(this.path); } }
     }
 
     /// <summary>An automation collection (Projects, Properties, ProjectItems): Item by 1-based index or name, Count, enumeration.</summary>

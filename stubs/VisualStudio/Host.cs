@@ -121,12 +121,6 @@ namespace VisualStudio
             get { return this.ide.Window; }
         }
 
-        /// <summary>The context menu the package last had shown (ShowContextMenu), or null.</summary>
-        public ContextMenuStrip LastContextMenu
-        {
-            get { return this.Invoke(() => this.ide.Window.LastContextMenu); }
-        }
-
         /// <summary>Asks the package whether it can close, closes it and the main window, and ends the UI thread.</summary>
         public void Close()
         {

@@ -180,13 +180,6 @@ namespace VisualStudio
             if (this.IsHandleCreated && !this.IsDisposed)
                 this.BeginInvoke(new Action(() => this.output.AppendText(text.Replace("\r\n", "\n").Replace("\n", Environment.NewLine))));
         }
-
-        internal void ClearOutput()
-        {
-            lock (this.outputText)
-                this.outputText.Length = 0;
-            this.UI(() => this.output.Clear());
-        }
         #endregion
 
         #region Menus

@@ -59,21 +59,6 @@ namespace VisualStudio
             this.ide.Window.ShowContextMenu(new CommandID(rclsidActive, nMenuId), new Point(pos[0].x, pos[0].y));
             return HResult.S_OK;
         }
-
-        public int GetDialogOwnerHwnd(out IntPtr phwnd)
-        {
-            phwnd = this.ide.Window.Handle;
-            return HResult.S_OK;
-        }
-
-        public int EnableModeless(int fEnable) { return HResult.S_OK; }
-        public int SetWaitCursor() { return HResult.S_OK; }
-
-        public int UpdateCommandUI(int fImmediateUpdate)
-        {
-            this.ide.Window.RefreshCommands();
-            return HResult.S_OK;
-        }
     }
 
     /// <summary>IVsWindowFrame of a docked window (a panel of the main window).</summary>
@@ -89,9 +74,7 @@ namespace VisualStudio
         }
 
         public int Show() { this.window.UI(() => this.window.ShowPanel(this.panel, true)); return HResult.S_OK; }
-        public int ShowNoActivate() { return this.Show(); }
         public int Hide() { this.window.UI(() => this.window.ShowPanel(this.panel, false)); return HResult.S_OK; }
-        public int CloseFrame(uint grfSaveOptions) { return this.Hide(); }
         public int IsVisible() { return this.window.UI(() => this.window.IsPanelShown(this.panel)) ? HResult.S_OK : HResult.S_FALSE; }
 
         public int IsOnScreen(out int pfOnScreen)
@@ -99,11 +82,9 @@ namespace VisualStudio
             pfOnScreen = this.IsVisible() == HResult.S_OK ? 1 : 0;
             return HResult.S_OK;
         }
-
-        public int SetProperty(int propid, object var) { return HResult.S_OK; }
     }
 
-    /// <summary>IVsOutputWindow: named panes writing into the main window's Output pane.</summary>
+    /// <summary>IVsOutputWindow: panes writing into the main window's Output pane.</summary>
     internal sealed class OutputWindowObject
     {
         private readonly MainWindow window;
@@ -114,7 +95,7 @@ namespace VisualStudio
         public int CreatePane(ref Guid rguidPane, string pszPaneName, int fInitVisible, int fClearWithSolution)
         {
             if (!this.panes.ContainsKey(rguidPane))
-                this.panes[rguidPane] = Forwarder.Wrap<IVsOutputWindowPane>(new OutputPaneObject(this.window, pszPaneName));
+                this.panes[rguidPane] = Forwarder.Wrap<IVsOutputWindowPane>(new OutputPaneObject(this.window));
             return HResult.S_OK;
         }
 
@@ -122,32 +103,21 @@ namespace VisualStudio
         {
             return this.panes.TryGetValue(rguidPane, out ppPane) ? HResult.S_OK : HResult.E_FAIL;
         }
-
-        public int DeletePane(ref Guid rguidPane)
-        {
-            return this.panes.Remove(rguidPane) ? HResult.S_OK : HResult.E_FAIL;
-        }
     }
 
     /// <summary>IVsOutputWindowPane: OutputString appends to the Output pane (from any thread).</summary>
     internal sealed class OutputPaneObject
     {
         private readonly MainWindow window;
-        private string name;
 
-        internal OutputPaneObject(MainWindow window, string name)
+        internal OutputPaneObject(MainWindow window)
         {
             this.window = window;
-            this.name = name;
         }
 
         public int OutputString(string pszOutputString) { this.window.AppendOutput(pszOutputString); return HResult.S_OK; }
-        public int OutputStringThreadSafe(string pszOutputString) { return this.OutputString(pszOutputString); }
         public int Activate() { this.window.UI(() => this.window.ShowPanel(this.window.OutputPanel, true)); return HResult.S_OK; }
         public int Hide() { return HResult.S_OK; }
-        public int Clear() { this.window.ClearOutput(); return HResult.S_OK; }
-        public int GetName(ref string pbstrPaneName) { pbstrPaneName = this.name; return HResult.S_OK; }
-        public int SetName(string pszPaneName) { this.name = pszPaneName; return HResult.S_OK; }
     }
 
     /// <summary>IVsSolution: enumerates the projects' hierarchies.</summary>
@@ -160,14 +130,6 @@ namespace VisualStudio
         public int GetProjectEnum(uint grfEnumFlags, ref Guid rguidEnumOnlyThisType, out IEnumHierarchies ppenum)
         {
             ppenum = Forwarder.Wrap<IEnumHierarchies>(new EnumHierarchiesObject(this.ide.Hierarchies.Select(h => h.Proxy).ToList()));
-            return HResult.S_OK;
-        }
-
-        public int GetSolutionInfo(out string pbstrSolutionDirectory, out string pbstrSolutionFile, out string pbstrUserOptsFile)
-        {
-            pbstrSolutionDirectory = this.ide.Solution.Folder + Path.DirectorySeparatorChar;
-            pbstrSolutionFile = this.ide.Solution.FullName;
-            pbstrUserOptsFile = null;
             return HResult.S_OK;
         }
     }
@@ -186,9 +148,6 @@ namespace VisualStudio
                 rgelt[pceltFetched++] = this.items[this.next++];
             return pceltFetched == celt ? HResult.S_OK : HResult.S_FALSE;
         }
-
-        public int Skip(uint celt) { this.next += (int)celt; return HResult.S_OK; }
-        public int Reset() { this.next = 0; return HResult.S_OK; }
     }
 
     /// <summary>
@@ -229,32 +188,9 @@ namespace VisualStudio
             return itemid == HResult.VSITEMID_ROOT ? this.Root : this.paths[(int)itemid - 1];
         }
 
-        internal bool Contains(string path)
-        {
-            return (path + Path.DirectorySeparatorChar).StartsWith(this.Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-        }
-
         public int GetCanonicalName(uint itemid, out string pbstrName)
         {
             pbstrName = this.PathOf(itemid);
-            return HResult.S_OK;
-        }
-
-        public int ParseCanonicalName(string pszName, out uint pitemid)
-        {
-            pitemid = this.ItemId(pszName.TrimEnd(Path.DirectorySeparatorChar, '\\'));
-            return HResult.S_OK;
-        }
-
-        public int GetMkDocument(uint itemid, out string pbstrMkDocument)
-        {
-            return this.GetCanonicalName(itemid, out pbstrMkDocument);
-        }
-
-        public int IsDocumentInProject(string pszMkDocument, out int pfFound, VSDOCUMENTPRIORITY[] pdwPriority, out uint pitemid)
-        {
-            pfFound = this.Contains(pszMkDocument) ? 1 : 0;
-            pitemid = pfFound == 1 ? this.ItemId(pszMkDocument) : 0;
             return HResult.S_OK;
         }
 

@@ -312,7 +312,7 @@ namespace Xceed.Ftp
             Match match = ResponseLine.Match(message);
             if (level != FtpTraceLevel.Info || !match.Success || this.session.Quiet || this.ReplyReceived == null)
                 return;
-            this.ReplyReceived(this, new ReplyReceivedEventArgs(new FtpReply(int.Parse(match.Groups[1].Value), match.Groups[2].Value)));
+            this.ReplyReceived(this, new ReplyReceivedEventArgs(new FtpReply(match.Groups[2].Value)));
         }
 
         #endregion

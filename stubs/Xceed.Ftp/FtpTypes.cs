@@ -90,14 +90,10 @@ namespace Xceed.Ftp
     /// <summary>A reply of the FTP server.</summary>
     public class FtpReply
     {
-        internal FtpReply(int code, string message)
+        internal FtpReply(string message)
         {
-            this.Code = code;
             this.Message = message;
         }
-
-        /// <summary>The three-digit reply code.</summary>
-        public int Code { get; }
 
         /// <summary>The reply text, without its code.</summary>
         public string Message { get; }

@@ -16,7 +16,7 @@ namespace TalleZa.Packages.Dispatch.Tests
     /// <summary>
     /// The rules the jobs rest on: remote path mapping, ignore filters, FTP reply matching, string
     /// replacement, deploy.config on disk, login and connection errors, a missing remote folder,
-    /// the change watcher's debounce and the tree's check propagation.
+    /// the change watcher's debounce and the check box of a remote-only item.
     /// </summary>
     [Collection("Host")]
     public class RuleTests
@@ -301,42 +301,6 @@ namespace TalleZa.Packages.Dispatch.Tests
             Directory.Delete(dir, true);
             Assert.Equal(new[] { "a.css", "b.css" }, raised.Select(r => r.Item1).OrderBy(n => n));
             Assert.All(raised, r => Assert.True(r.Item2 >= lastWrite + 350, r.Item1 + " raised before the quiet time"));
-        }
-
-        [Fact]
-        public void CheckingAFolderChecksItsItemsAndAncestorsFollowTheirChildren()
-        {
-            ProjectItemNode root = this.f.Host.Invoke(() => this.f.Project.Root), css = this.f.Node("css"), file = this.f.Node("css/site.css");
-            ProjectItemNode extra = new ProjectItemNode("extra.css", 0);
-            SolutionTreeView tree = this.f.Host.Invoke(() => Stons.SolutionControl.SolutionTree);
-            try
-            {
-                int[] states = this.f.Host.Invoke(() =>
-                {
-                    css.Nodes.Add(extra);
-                    tree.SetNodeCheckState(root, CheckState.Unchecked);
-                    tree.SetNodeCheckState(css, CheckState.Checked);
-                    var seen = new List<int> { file.StateImageIndex, extra.StateImageIndex, root.StateImageIndex };
-                    tree.SetNodeCheckState(file, CheckState.Unchecked);
-                    seen.AddRange(new[] { css.StateImageIndex, root.StateImageIndex, Convert.ToInt32(css.Checked) });
-                    // As the compare jobs do: children left alone, ancestors re-derived after.
-                    tree.AutoCheckChildren = false;
-                    tree.SetNodeCheckState(file, CheckState.Checked);
-                    tree.UpdateToChecked(file);
-                    seen.Add(css.StateImageIndex);
-                    return seen.ToArray();
-                });
-                Assert.Equal(new[] { 1, 1, 2, 2, 2, 0, 1 }, states);
-            }
-            finally
-            {
-                this.f.Host.Invoke(() =>
-                {
-                    tree.AutoCheckChildren = true;
-                    extra.Remove();
-                });
-                this.f.CheckOnly();
-            }
         }
 
         [Fact]

@@ -2,7 +2,6 @@ namespace TalleZa.Packages.Dispatch.DispatchASP.net {
     using System;
     using System.ComponentModel;
     using System.Diagnostics;
-    using System.Threading;
     using System.Web.Services;
     using System.Web.Services.Protocols;
 
@@ -21,8 +20,6 @@ namespace TalleZa.Packages.Dispatch.DispatchASP.net {
         /// </summary>
         public const string ServiceNamespace = "http://www.product-site.example/webservices/";
 
-        private SendOrPostCallback SendBugReportOperationCompleted;
-
         /// <summary>
         /// Creates the client for the service address in the settings.
         /// </summary>
@@ -31,41 +28,12 @@ namespace TalleZa.Packages.Dispatch.DispatchASP.net {
         }
 
         /// <summary>
-        /// Raised when a call started with SendBugReportAsync completes.
-        /// </summary>
-        public event SendBugReportCompletedEventHandler SendBugReportCompleted;
-
-        /// <summary>
         /// Sends a bug report; returns whether the service accepted it.
         /// </summary>
         [SoapDocumentMethod(ServiceNamespace + "SendBugReport", RequestNamespace = ServiceNamespace, ResponseNamespace = ServiceNamespace, Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public bool SendBugReport(string name, string email, string version, string description, string exception) {
             object[] results = this.Invoke("SendBugReport", new object[] { name, email, version, description, exception });
             return ((bool)(results[0]));
-        }
-
-        /// <summary>
-        /// Sends a bug report without waiting; SendBugReportCompleted reports the result.
-        /// </summary>
-        public void SendBugReportAsync(string name, string email, string version, string description, string exception) {
-            this.SendBugReportAsync(name, email, version, description, exception, null);
-        }
-
-        /// <summary>
-        /// Sends a bug report without waiting; SendBugReportCompleted reports the result with this userState.
-        /// </summary>
-        public void SendBugReportAsync(string name, string email, string version, string description, string exception, object userState) {
-            if ((this.SendBugReportOperationCompleted == null)) {
-                this.SendBugReportOperationCompleted = new SendOrPostCallback(this.OnSendBugReportOperationCompleted);
-            }
-            this.InvokeAsync("SendBugReport", new object[] { name, email, version, description, exception }, this.SendBugReportOperationCompleted, userState);
-        }
-
-        private void OnSendBugReportOperationCompleted(object arg) {
-            if ((this.SendBugReportCompleted != null)) {
-                InvokeCompletedEventArgs invokeArgs = ((InvokeCompletedEventArgs)(arg));
-                this.SendBugReportCompleted(this, new SendBugReportCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
-            }
         }
     }
 
