@@ -121,7 +121,10 @@ namespace TalleZa.AutoUpdate
             {
                 client.DownloadFile(this.installerUrl, path);
             }
-            Process.Start(path);
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", "\"" + path + "\"");
+            else
+                Process.Start(path);
         }
 
         private void ShowError(bool suppressMessages, string message)

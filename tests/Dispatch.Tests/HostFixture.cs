@@ -27,6 +27,7 @@ namespace TalleZa.Packages.Dispatch.Tests
         public readonly string SiteDir;
         public readonly string FtpDir;
         public readonly string ReportsFile;
+        public readonly string OpenedFile;
         public readonly int FtpPort;
         public readonly int ServicePort;
         public readonly Host Host;
@@ -46,6 +47,14 @@ namespace TalleZa.Packages.Dispatch.Tests
             this.Write("css/site.css", "body { color: red; }");
             this.Write("Web.config", "<configuration><connection>DEV</connection></configuration>");
             this.ReportsFile = Path.Combine(this.Root, "reports.txt");
+
+            // A logging stand-in for the desktop's opener, first on the PATH: each address or file
+            // handed to xdg-open is a line of OpenedFile.
+            this.OpenedFile = Path.Combine(this.Root, "opened.txt");
+            string opener = Path.Combine(Directory.CreateDirectory(Path.Combine(this.Root, "bin")).FullName, "xdg-open");
+            File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" >> \"" + this.OpenedFile + "\"\n");
+            Process.Start("chmod", "+x \"" + opener + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(opener) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
             this.FtpPort = FreePort();
             this.ftp = Start("/usr/bin/python3", string.Format("-m pyftpdlib -i 127.0.0.1 -p {0} -u {1} -P {2} -d {3} -w", this.FtpPort, User, Password, this.FtpDir));
@@ -79,6 +88,18 @@ namespace TalleZa.Packages.Dispatch.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
+        }
+
+        /// <summary>Waits a while for the desktop's opener to be handed <paramref name="addressOrFile"/>.</summary>
+        public bool WasOpened(string addressOrFile)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                if (File.Exists(this.OpenedFile) && File.ReadAllLines(this.OpenedFile).Contains(addressOrFile))
+                    return true;
+                Thread.Sleep(100);
+            }
+            return false;
         }
 
         public string Remote(string relPath)

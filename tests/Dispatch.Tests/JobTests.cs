@@ -325,39 +325,29 @@ namespace TalleZa.Packages.Dispatch.Tests
         [Fact]
         public void HelpOpensTheHelpAddress()
         {
-            string marker = Path.Combine(this.f.Root, "help-opened");
-            string script = Path.Combine(this.f.Root, "help.sh");
-            File.WriteAllText(script, "#!/bin/sh\ntouch " + marker + "\n");
-            System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
-            string before = Stons.HelpUrl;
-            Stons.HelpUrl = script;
-            try
-            {
-                this.f.Run(8226);
-                for (int i = 0; i < 50 && !File.Exists(marker); i++)
-                    Thread.Sleep(100);
-                Assert.True(File.Exists(marker));
-            }
-            finally
-            {
-                Stons.HelpUrl = before;
-            }
+            this.f.Run(8226);
+            Assert.True(this.f.WasOpened(Stons.HelpUrl));
+            Assert.DoesNotContain("Opening " + Stons.HelpUrl, this.f.Host.OutputText);
         }
 
         [Fact]
-        public void CheckForUpdateReportsANewerVersion()
+        public void CheckForUpdateOpensTheNewVersionsInstaller()
         {
             HttpListener server = new HttpListener();
             int port = new Random().Next(20000, 40000);
             server.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
             server.Start();
-            server.BeginGetContext(r =>
+            AsyncCallback answer = null;
+            answer = r =>
             {
                 HttpListenerContext c = server.EndGetContext(r);
-                byte[] body = Encoding.UTF8.GetBytes("<VersionConfig><Version>99.0.0.0</Version><InstallerUrl>http://127.0.0.1/none.msi</InstallerUrl></VersionConfig>");
+                server.BeginGetContext(answer, null);
+                byte[] body = Encoding.UTF8.GetBytes(c.Request.Url.AbsolutePath.EndsWith(".msi") ? "installer"
+                    : string.Format("<VersionConfig><Version>99.0.0.0</Version><InstallerUrl>http://127.0.0.1:{0}/DispatchSetup.msi</InstallerUrl></VersionConfig>", port));
                 c.Response.OutputStream.Write(body, 0, body.Length);
                 c.Response.Close();
-            }, null);
+            };
+            server.BeginGetContext(answer, null);
             string before = Stons.UpdateConfigUrl;
             Stons.UpdateConfigUrl = string.Format("http://127.0.0.1:{0}/version.xml", port);
             // The update check asks the licence itself; the test begins behind it, as a valid
@@ -367,9 +357,13 @@ namespace TalleZa.Packages.Dispatch.Tests
             result.SetValue(Stons.LicenseManager, new LicenseValidationResult(true, false, null));
             try
             {
-                var asked = this.f.AnswerMessageBox(DialogResult.No);
+                var asked = this.f.AnswerMessageBox(DialogResult.Yes);
                 this.f.Run(8217);
                 Assert.Contains("99.0.0.0", asked.Result);
+                string installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dispatch", "DispatchSetup.msi");
+                Assert.True(this.f.WasOpened(installer));
+                Assert.Equal("installer", File.ReadAllText(installer));
+                Assert.DoesNotContain("Performing update", this.f.Host.OutputText);
             }
             finally
             {
