@@ -855,6 +855,9 @@ namespace TalleZa.Packages.Dispatch {
   }
 
    private static string PromptForFtpPassword() {
+    // The prompt is shown on the UI thread, which owns the windows; a worker thread waits for it.
+    if (Stons.SolutionControl.InvokeRequired)
+     return (string)Stons.SolutionControl.Invoke(new Func<string>(PromptForFtpPassword));
     PasswordForm promptForm = new PasswordForm();
     promptForm.StartPosition = FormStartPosition.CenterScreen;
     DialogResult choice = promptForm.ShowDialog();

@@ -94,16 +94,37 @@ namespace TalleZa.Packages.Dispatch.Tests
         [Fact]
         public void UploadSendsCheckedItemsWithReplacements()
         {
-            this.f.Host.Invoke(() => this.Config.StringReplacements.Add(new StringReplacement { FilePattern = "Web.config", LookFor = "DEV", ReplaceWith = "PROD" }));
+            this.f.Host.Invoke(() =>
+            {
+                this.Config.StringReplacements.Add(new StringReplacement { FilePattern = "Web.config", LookFor = "DEV", ReplaceWith = "PROD" });
+                this.Config.SavePassword = false;
+                this.Config.FtpPassword = null;
+            });
+            bool promptOnUIThread = false;
             try
             {
                 this.f.CheckOnly("Default.aspx", "Web.config");
+                var prompted = this.f.Answer(form => form is PasswordForm, form =>
+                {
+                    promptOnUIThread = !form.InvokeRequired;
+                    ((PasswordForm)form).txtPassword.Text = HostFixture.Password;
+                    ((PasswordForm)form).btnOK.PerformClick();
+                });
                 this.f.Run(8194);
+                Assert.NotNull(prompted.Result);
             }
             finally
             {
-                this.f.Host.Invoke(() => this.Config.StringReplacements.Clear());
+                this.f.Host.Invoke(() =>
+                {
+                    this.Config.StringReplacements.Clear();
+                    this.Config.SavePassword = true;
+                    this.Config.FtpPassword = HostFixture.Password;
+                    this.Config.Save();
+                    Stons.PasswordCache.Clear();
+                });
             }
+            Assert.True(promptOnUIThread);
             Assert.Equal("<%@ Page %>", File.ReadAllText(this.f.Remote("Default.aspx")));
             Assert.Contains("PROD", File.ReadAllText(this.f.Remote("Web.config")));
             Assert.Contains("DEV", File.ReadAllText(Path.Combine(this.f.SiteDir, "Web.config")));
