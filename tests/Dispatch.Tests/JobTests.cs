@@ -361,8 +361,16 @@ namespace TalleZa.Packages.Dispatch.Tests
             AsyncCallback answer = null;
             answer = r =>
             {
-                HttpListenerContext c = server.EndGetContext(r);
-                server.BeginGetContext(answer, null);
+                HttpListenerContext c;
+                try
+                {
+                    c = server.EndGetContext(r);
+                    server.BeginGetContext(answer, null);
+                }
+                catch (Exception)
+                {
+                    return; // closed by the test
+                }
                 byte[] body = Encoding.UTF8.GetBytes(c.Request.Url.AbsolutePath.EndsWith(".msi") ? "installer"
                     : string.Format("<VersionConfig><Version>99.0.0.0</Version><InstallerUrl>http://127.0.0.1:{0}/DispatchSetup.msi</InstallerUrl></VersionConfig>", port));
                 c.Response.OutputStream.Write(body, 0, body.Length);
