@@ -209,6 +209,8 @@ namespace TalleZa.Packages.Dispatch
             IgnoreFilters.Add("*Thumbs.db");
             IgnoreFilters.Add(@"*\bin\*.xml");
 
+            // The constructor has added these pairs already; they are set anew, not doubled.
+            groupedExtensions.Clear();
             groupedExtensions.Add(new KeyValuePair(".aspx", ".aspx.cs"));
             groupedExtensions.Add(new KeyValuePair(".aspx", ".aspx.vb"));
             groupedExtensions.Add(new KeyValuePair(".ascx", ".ascx.cs"));
@@ -222,6 +224,7 @@ namespace TalleZa.Packages.Dispatch
 
         public bool Save()
         {
+            string plainPassword = ftpPassword;
             try
             {
                 // The password is stored encrypted, so it is swapped to ciphertext in the field
@@ -264,7 +267,7 @@ namespace TalleZa.Packages.Dispatch
                 
                 if (setReadOnly)
                 {
-                    File.SetAttributes(info.FullName, FileAttributes.ReadOnly);
+                    File.SetAttributes(info.FullName, File.GetAttributes(info.FullName) | FileAttributes.ReadOnly);
                 }
 
                 // Restores the plain-text password so the in-memory config stays usable after
@@ -277,7 +280,8 @@ namespace TalleZa.Packages.Dispatch
             catch (Exception)
             {
                 // Any failure, including a null SavePath, ends here and returns false rather than
-                // throwing to the caller.
+                // throwing to the caller; the field gets its plain-text password back.
+                ftpPassword = plainPassword;
                 MessageBox.Show(
                     string.Format(
                     "There was an error saving the deploy configuration file to '{0}'. Please ensure that the file or it's parent directory are not read-only or locked.", SavePath),
@@ -338,9 +342,9 @@ namespace TalleZa.Packages.Dispatch
         internal string FullifyPath(string path)
         {
             // The checks run in order, all case-insensitive: a path already under the initial root
-            // is returned unchanged, and the "/" roots are skipped because every absolute path
-            // would match them.
-            if (FtpRemoteInitial != "/" && path.ToLower().StartsWith(FtpRemoteInitial.ToLower()))
+            // is returned unchanged, and the "/" and empty roots are skipped because every
+            // absolute path, or every path, would match them.
+            if (FtpRemoteInitial != "/" && FtpRemoteInitial != string.Empty && path.ToLower().StartsWith(FtpRemoteInitial.ToLower()))
             {
                 return path;
             }

@@ -171,10 +171,10 @@ namespace TalleZa.Packages.Dispatch
 
         protected override int QueryClose(out bool canClose)
         {
-            // The base result is returned unchanged, but cleanup runs whatever canClose comes back
-            // as.
+            // The base result is returned unchanged; cleanup runs only when the close may go on.
             int retVal = base.QueryClose(out canClose);
-            PrepareForCloseDown();
+            if (canClose)
+                PrepareForCloseDown();
             return retVal;
         }
 

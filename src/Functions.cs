@@ -182,7 +182,7 @@ namespace TalleZa.Packages.Dispatch {
   
 
   public static bool ValidateEmailAddress(string email) {
-   Regex regex = new Regex(@"\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*");
+   Regex regex = new Regex(@"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
    return email.Trim() != String.Empty && regex.IsMatch(email.Trim());
   }
 
@@ -500,8 +500,7 @@ namespace TalleZa.Packages.Dispatch {
   #endregion Functions - tracing
 
   /// <summary>
-  /// On a failed save the form is shown again, but this call still returns false whatever the retry
-  /// does.
+  /// On a failed save the form is shown again, and this call returns what the retry returns.
   /// </summary>
   internal static bool ShowEditProjectConfigForm(bool center, DeployConfig config, ProjectNode projNode) {
    ProjectConfigForm form = new ProjectConfigForm();
@@ -513,12 +512,13 @@ namespace TalleZa.Packages.Dispatch {
    if (center) form.StartPosition = FormStartPosition.CenterScreen;
 
    DialogResult result = form.ShowDialog();
+   form.Dispose();
    if (result == DialogResult.OK) {
     config = form.DeployConfig;
     bool success = config.Save();
     if (!success) {
      MessageBox.Show("There was an error saving the config file.", "Dispatch Save Error");
-     ShowEditProjectConfigForm(center, config, projNode);
+     success = ShowEditProjectConfigForm(center, config, projNode);
     }
     return success;
    }
@@ -551,9 +551,8 @@ namespace TalleZa.Packages.Dispatch {
     if (p.Object is VSWebSite) {
      Functions.GetProjectPath(p);
      int propCount = p.Properties.Count;
-     // Properties are 1-based here; the loop stops before index Count, so the last property is
-     // never read.
-     for (int i = 1; i < propCount; i++) {
+     // Properties are 1-based here, so the loop runs from 1 to Count.
+     for (int i = 1; i <= propCount; i++) {
       try {
        if (p.Properties.Item(i) != null && p.Properties.Item(i).Name == "WebSiteType" && p.Properties.Item(i).Value is int) {
         int webSiteType = (int)p.Properties.Item(i).Value;
@@ -695,8 +694,12 @@ namespace TalleZa.Packages.Dispatch {
     // SYST and entering the project root are optional; any error here except a missing root folder
     // is ignored and the connection is still returned.
     try {
-     string sysResp = client.SendCustomCommand("SYST").Trim();
-     if (!String.IsNullOrEmpty(sysResp)) config.FtpServerOs = sysResp;
+     // A server that rejects SYST still gets the project root entered below.
+     try {
+      string sysResp = client.SendCustomCommand("SYST").Trim();
+      if (!String.IsNullOrEmpty(sysResp)) config.FtpServerOs = sysResp;
+     }
+     catch (Exception) { }
      
      if (enterRoot) {
       try {
@@ -858,14 +861,15 @@ namespace TalleZa.Packages.Dispatch {
     // The prompt is shown on the UI thread, which owns the windows; a worker thread waits for it.
     if (Stons.SolutionControl.InvokeRequired)
      return (string)Stons.SolutionControl.Invoke(new Func<string>(PromptForFtpPassword));
-    PasswordForm promptForm = new PasswordForm();
-    promptForm.StartPosition = FormStartPosition.CenterScreen;
-    DialogResult choice = promptForm.ShowDialog();
-    if (choice == DialogResult.OK) {
-     return promptForm.Password;
+    using (PasswordForm promptForm = new PasswordForm()) {
+     promptForm.StartPosition = FormStartPosition.CenterScreen;
+     DialogResult choice = promptForm.ShowDialog();
+     if (choice == DialogResult.OK) {
+      return promptForm.Password;
+     }
+     else
+      return null;
     }
-    else
-     return null;
    }
 
   private static void client_ReplyReceived(object sender, ReplyReceivedEventArgs e) {
@@ -1033,7 +1037,7 @@ namespace TalleZa.Packages.Dispatch {
   /// True for working directories made only of dots and slashes, such as "." or "../".
   /// </summary>
   public static bool IsDotted(string workingDir) {
-   if (workingDir.StartsWith(".") && workingDir.Trim(".".ToCharArray()).Trim("/".ToCharArray()).Trim() == String.Empty)
+   if (workingDir.StartsWith(".") && workingDir.Trim("./".ToCharArray()).Trim() == String.Empty)
     return true;
    return false;
   }

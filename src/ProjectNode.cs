@@ -1568,6 +1568,7 @@ namespace TalleZa.Packages.Dispatch
                     Functions.TraceLine("Couldn't find FTP path: " + remoteRelPath);
                     return;
                 }
+                throw;
             }
 
             foreach (FtpItemInfo item in items)
@@ -2064,7 +2065,7 @@ namespace TalleZa.Packages.Dispatch
 
                 //initialize file values needed to calculate progress bar
                 int counter = 0;
-                bool result = false;
+                bool result = true;
                 int successCount = 0;
                 List<string> existantList = new List<string>();
                 // Only files that exist locally are counted and sent; folder paths in the list
@@ -2162,7 +2163,7 @@ namespace TalleZa.Packages.Dispatch
                             }
                         }
 
-                        result = !fileHasError;
+                        result = result && !fileHasError;
                     }
                     catch (Exception ex)
                     {
@@ -3193,7 +3194,7 @@ namespace TalleZa.Packages.Dispatch
                             Functions.TraceLine("Deleting remote file {0}...", firstSubNode.RemoteItem.RemotePath);
                             try
                             {
-                                this.solutionControl.Ftp.DeleteFile(firstSubNode.RemoteItem.RemotePath);
+                                this.solutionControl.Ftp.DeleteFile(deployConfig.FullifyPath(firstSubNode.RemoteItem.RemotePath));
                                 Functions.Trace("complete");
                             }
                             catch (FtpReplyException ex)
@@ -3310,6 +3311,7 @@ namespace TalleZa.Packages.Dispatch
                     string txt = TalleZa.Library.Functions.GetDeepestException(ex).Message;
                     Functions.Trace("failed - " + txt);
                     MessageBox.Show(txt, "Rename Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
                 }
 
                 string newLocalPath = Path.Combine(Path.GetDirectoryName(pi.RemoteItem.LocalPath), newName);

@@ -12,7 +12,7 @@ namespace TalleZa.Packages.Dispatch
   public class SolutionTreeView : TriStateTreeView
   {
     public ToolTip toolTip;
-    int oldTipNodeIndex = -1;
+    TreeNode oldTipNode = null;
 
     public SolutionTreeView() 
     {
@@ -37,19 +37,19 @@ namespace TalleZa.Packages.Dispatch
       TreeNode node = this.GetNodeAt(e.X, e.Y);
       if (node != null && !string.IsNullOrEmpty(node.ToolTipText))
       {
-        int nodeIndex = node.Index;
-        // Node.Index is the position among siblings, so two nodes under different parents with the
-        // same index count as the same tip and the second one is not shown.
-        if (nodeIndex != oldTipNodeIndex)
+        // The tip is shown again only when the mouse reaches another node.
+        if (node != oldTipNode)
         {
-          oldTipNodeIndex = nodeIndex;
+          oldTipNode = node;
           if (toolTip != null && toolTip.Active == true)
             toolTip.Active = false;
 
-          // The tip is placed 10 px right of and 20 px below the cursor so the cursor does not
-          // cover it.
-          toolTip.Show(node.ToolTipText, this, e.X + 10, e.Y + 20, 100);
+          // Reactivated before the tip is shown: Mono's ToolTip shows nothing while inactive and
+          // hides its tip when it is reactivated.
           toolTip.Active = true;
+          // The tip is placed 10 px right of and 20 px below the cursor so the cursor does not
+          // cover it, and stays for the tooltip's usual time.
+          toolTip.Show(node.ToolTipText, this, e.X + 10, e.Y + 20, toolTip.AutoPopDelay);
         }
       }
     }
@@ -83,6 +83,7 @@ namespace TalleZa.Packages.Dispatch
         SolidBrush brush = new SolidBrush(Color.FromArgb(100, 255, 255, 255));
         Rectangle rc = new Rectangle(e.Bounds.X - 34, e.Bounds.Y, 16, 16);
         e.Graphics.FillRectangle(brush, rc);
+        brush.Dispose();
       }
 
       if (node != null && node.RemoteItem != null) {
@@ -97,6 +98,7 @@ namespace TalleZa.Packages.Dispatch
           SolidBrush brush = new SolidBrush(Color.FromArgb(160, 255, 255, 255));
           Rectangle rc = new Rectangle(e.Bounds.X - 18, e.Bounds.Y, 16, 18);
           e.Graphics.FillRectangle(brush, rc);
+          brush.Dispose();
           bmap = Resources.red_bullet;
         }
         if (node.RemoteItem.ItemStatus == ItemStatus.ExistsLocallyNotRemotely) {

@@ -225,7 +225,7 @@ namespace TalleZa.Packages.Dispatch.Tests
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -234,7 +234,7 @@ namespace TalleZa.Packages.Dispatch.Tests
             return port;
         }
 
-        private static Process Start(string file, string args)
+        internal static Process Start(string file, string args)
         {
             ProcessStartInfo info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             Process p = Process.Start(info);
@@ -245,7 +245,7 @@ namespace TalleZa.Packages.Dispatch.Tests
             return p;
         }
 
-        private static void WaitForPort(int port)
+        internal static void WaitForPort(int port)
         {
             for (int i = 0; i < 100; i++)
             {

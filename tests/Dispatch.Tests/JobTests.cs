@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -52,6 +53,20 @@ namespace TalleZa.Packages.Dispatch.Tests
         {
             this.f.Select(this.Root);
             this.f.Run(8240);
+        }
+
+        /// <summary>Renames the selected node: the new name typed in the tree's label editor, then the edit ended as Enter ends it.</summary>
+        private void RenameInTree(ProjectItemNode node, string newName)
+        {
+            IAsyncResult ended = this.f.Host.MainWindow.BeginInvoke(new MethodInvoker(() =>
+            {
+                Stons.MenuCommands[8231].Invoke();
+                Stons.SolutionControl.SolutionTree.Controls.OfType<TextBox>().Single(t => t.Visible).Text = newName;
+                node.EndEdit(false);
+            }));
+            Assert.True(ended.AsyncWaitHandle.WaitOne(30000), "the label edit did not end");
+            this.f.Host.MainWindow.EndInvoke(ended);
+            this.f.WaitForWorker();
         }
 
         [Fact]
@@ -129,6 +144,29 @@ namespace TalleZa.Packages.Dispatch.Tests
             Assert.Contains("PROD", File.ReadAllText(this.f.Remote("Web.config")));
             Assert.Contains("DEV", File.ReadAllText(Path.Combine(this.f.SiteDir, "Web.config")));
             Assert.False(this.f.IsChecked("Default.aspx"));
+        }
+
+        [Fact]
+        public void UploadReportsAFailedFileThatAnotherFollows()
+        {
+            // A folder on the server where css/site.css belongs makes that file fail; Web.config,
+            // sent after it, succeeds.
+            string blocked = this.f.Remote("css/site.css");
+            if (File.Exists(blocked))
+                File.Delete(blocked);
+            Directory.CreateDirectory(blocked);
+            try
+            {
+                this.f.CheckOnly("css/site.css", "Web.config");
+                this.f.Run(8194);
+                Assert.True(File.Exists(this.f.Remote("Web.config")));
+                Assert.Equal("Upload failed - see the Output window", this.f.Host.Invoke(() => Stons.SolutionControl.StatusLabel.Text));
+            }
+            finally
+            {
+                Directory.Delete(blocked, true);
+                this.f.CheckOnly();
+            }
         }
 
         [Fact]
@@ -244,6 +282,17 @@ namespace TalleZa.Packages.Dispatch.Tests
             try
             {
                 Assert.Equal(ItemStatus.ExistsRemotelyNotLocally, this.f.Host.Invoke(() => node.RemoteItem.ItemStatus));
+
+                // Hovering the item shows its tip, which stays long enough to be read.
+                this.f.Host.Invoke(() =>
+                {
+                    node.EnsureVisible();
+                    MouseEventArgs hover = new MouseEventArgs(MouseButtons.None, 0, node.Bounds.X + 5, node.Bounds.Y + 5, 0);
+                    typeof(Control).GetMethod("OnMouseMove", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Stons.SolutionControl.SolutionTree, new object[] { hover });
+                });
+                Thread.Sleep(1000);
+                Control tip = this.f.Host.Invoke(() => (Control)typeof(ToolTip).GetField("tooltip_window", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Stons.SolutionControl.SolutionTree.toolTip));
+                Assert.True(this.f.Host.Invoke(() => tip.Visible), "the tip is gone");
                 File.WriteAllText(this.f.Remote("later.txt"), "later");
                 this.f.Select(this.Root);
                 this.f.Run(8229);
@@ -293,25 +342,25 @@ namespace TalleZa.Packages.Dispatch.Tests
             ProjectItemNode node = this.ShowRemoteOnly("old-name.txt");
             try
             {
-                // The new name typed in the tree's label editor, then the edit ended as Enter ends it.
-                IAsyncResult ended = this.f.Host.MainWindow.BeginInvoke(new MethodInvoker(() =>
-                {
-                    Stons.MenuCommands[8231].Invoke();
-                    Stons.SolutionControl.SolutionTree.Controls.OfType<TextBox>().Single(t => t.Visible).Text = "new-name.txt";
-                    node.EndEdit(false);
-                }));
-                Assert.True(ended.AsyncWaitHandle.WaitOne(30000), "the label edit did not end");
-                this.f.Host.MainWindow.EndInvoke(ended);
-                this.f.WaitForWorker();
+                this.RenameInTree(node, "new-name.txt");
                 Assert.True(File.Exists(this.f.Remote("new-name.txt")));
                 Assert.False(File.Exists(this.f.Remote("old-name.txt")));
                 Assert.Equal("new-name.txt", this.f.Host.Invoke(() => node.Text));
+
+                // A rename the server refuses is shown and leaves the tree as it was.
+                File.Delete(this.f.Remote("new-name.txt"));
+                var refused = this.f.AnswerMessageBox(DialogResult.OK);
+                this.RenameInTree(node, "third.txt");
+                Assert.NotNull(refused.Result);
+                Assert.Equal("new-name.txt", this.f.Host.Invoke(() => node.Text));
+                Assert.Null(this.f.Node("third.txt"));
             }
             finally
             {
                 this.HideRemote();
                 File.Delete(this.f.Remote("old-name.txt"));
                 File.Delete(this.f.Remote("new-name.txt"));
+                File.Delete(this.f.Remote("third.txt"));
             }
         }
 

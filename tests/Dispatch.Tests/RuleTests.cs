@@ -45,6 +45,7 @@ namespace TalleZa.Packages.Dispatch.Tests
         [InlineData("/home/u", "css/a.css", "/home/u/site/css/a.css")]
         [InlineData("/", "/site/a.txt", "/site/a.txt")]
         [InlineData("/", "/other/a.txt", "/site/other/a.txt")]
+        [InlineData("", "css/a.css", "/site/css/a.css")]
         public void FullifyPathQualifiesAnyRemotePath(string initial, string path, string expected)
         {
             DeployConfig config = new DeployConfig { FtpRemotePath = "site", FtpRemoteInitial = initial };
@@ -184,6 +185,14 @@ namespace TalleZa.Packages.Dispatch.Tests
                 Assert.True(config.Save());
                 Assert.True(File.GetAttributes(config.SavePath).HasFlag(FileAttributes.ReadOnly));
                 Assert.False(DeployConfig.Load(config.SavePath).SavePassword);
+
+                // A failed save leaves the plain-text password in place.
+                DeployConfig unsaved = this.f.NewConfig();
+                unsaved.ProjectPath = null;
+                var told = this.f.AnswerMessageBox(DialogResult.OK);
+                Assert.False(this.f.Host.Invoke(() => unsaved.Save()));
+                Assert.NotNull(told.Result);
+                Assert.Equal(HostFixture.Password, unsaved.FtpPassword);
             }
             finally
             {
@@ -230,6 +239,37 @@ namespace TalleZa.Packages.Dispatch.Tests
             finally
             {
                 Stons.PasswordCache.Remove(key);
+            }
+        }
+
+        [Fact]
+        public void ServerRejectingSystStillGetsTheProjectRootEntered()
+        {
+            string script = Path.Combine(this.f.Root, "nosyst.py");
+            File.WriteAllText(script, string.Join("\n",
+                "import sys",
+                "from pyftpdlib.authorizers import DummyAuthorizer",
+                "from pyftpdlib.handlers import FTPHandler",
+                "from pyftpdlib.servers import FTPServer",
+                "class NoSyst(FTPHandler):",
+                "    proto_cmds = {k: v for k, v in FTPHandler.proto_cmds.items() if k != 'SYST'}",
+                "NoSyst.authorizer = DummyAuthorizer()",
+                "NoSyst.authorizer.add_user(sys.argv[2], sys.argv[3], sys.argv[4], perm='elradfmw')",
+                "FTPServer(('127.0.0.1', int(sys.argv[1])), NoSyst).serve_forever()"));
+            DeployConfig config = this.f.NewConfig();
+            config.FtpPort = HostFixture.FreePort();
+            Process server = HostFixture.Start("/usr/bin/python3", string.Format("\"{0}\" {1} {2} {3} \"{4}\"", script, config.FtpPort, HostFixture.User, HostFixture.Password, this.f.FtpDir));
+            FtpClient client = null;
+            try
+            {
+                HostFixture.WaitForPort(config.FtpPort);
+                client = Functions.GetFtpClient(config, true, false, false);
+                Assert.Equal("/site", client.GetCurrentFolder());
+            }
+            finally
+            {
+                Functions.DisconnectFtpClient(client, false);
+                server.Kill();
             }
         }
 
