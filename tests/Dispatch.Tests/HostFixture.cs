@@ -185,10 +185,13 @@ namespace TalleZa.Packages.Dispatch.Tests
             });
         }
 
-        /// <summary>Closes the next message box with the given result and returns its text.</summary>
+        /// <summary>
+        /// Closes the next message box with the given result and returns its text. The box is closed
+        /// from within its own modal loop, which for a box shown by a worker runs on that worker.
+        /// </summary>
         public Task<string> AnswerMessageBox(DialogResult result)
         {
-            return this.Answer(f => f.GetType().FullName.Contains("MessageBox"), f => { f.DialogResult = result; f.Close(); });
+            return this.Answer(f => f.GetType().FullName.Contains("MessageBox"), f => f.BeginInvoke(new MethodInvoker(() => { f.DialogResult = result; f.Close(); })));
         }
 
         private static string DialogText(Form form)

@@ -334,6 +334,33 @@ namespace TalleZa.Packages.Dispatch.Tests
             Assert.Contains("Delete", confirmed.Result);
             Assert.False(File.Exists(this.f.Remote("doomed.txt")));
             this.HideRemote();
+
+            // A page deleted with its grouped code file, as the tree shows them when the page is
+            // listed first, takes both off the server.
+            File.WriteAllText(this.f.Remote("Default.aspx"), "page");
+            File.WriteAllText(this.f.Remote("Default.aspx.cs"), "code");
+            ProjectItemNode page = this.f.Node("Default.aspx"), code = this.f.Node("Default.aspx.cs");
+            this.f.Host.Invoke(() =>
+            {
+                if (code.Parent != page)
+                {
+                    code.Remove();
+                    page.Nodes.Add(code);
+                }
+            });
+            try
+            {
+                this.f.Select(page);
+                confirmed = this.f.AnswerMessageBox(DialogResult.Yes);
+                this.f.Run(8232);
+                Assert.NotNull(confirmed.Result);
+                Assert.False(File.Exists(this.f.Remote("Default.aspx")));
+                Assert.False(File.Exists(this.f.Remote("Default.aspx.cs")));
+            }
+            finally
+            {
+                this.f.Run(8197);
+            }
         }
 
         [Fact]
