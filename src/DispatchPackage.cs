@@ -297,131 +297,131 @@ namespace TalleZa.Packages.Dispatch
             {
                 OleMenuCommand menuItem = null;
 
-                CommandID cmd = new CommandID(GuidsList.guidClientCmdSet, 8193);
+                CommandID cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidWindowWebProjContext);
                 menuItem = DefineCommandHandler(new EventHandler(this.CreateOrShowDispatchWindow), cmd);
                 // Enabled and Visible are set once here from the license state at definition time;
                 // later enable/disable goes through TogglePackageEnable.
                 menuItem.Enabled = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8209);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidWindowMainMenu);
                 menuItem = DefineCommandHandler(new EventHandler(this.CreateOrShowDispatchWindow), cmd);
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8241);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidWindowToolbar);
                 menuItem = DefineCommandHandler(new EventHandler(this.CreateOrShowDispatchWindow), cmd);
                 menuItem.Visible = false;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8227);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidEnterLicense);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.EnterLicenseKey), cmd);
                 // Command 8227 text reflects the license state. EnablePackage and DisablePackage
                 // update the same text later through the MenuCommands lookup.
                 menuItem.Text = Stons.LicenseManager.IsLicensed ? "Edit License Key" : "Enter License Key";
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8215);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidAbout);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.ShowAboutForm), cmd);
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8226);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidHelp);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.ShowHelp), cmd);
                 menuItem.Enabled = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8217);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidCheckForUpdate);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.CheckForUpdate), cmd);
                 menuItem.Enabled = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8224);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidReportBug);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.ReportBug), cmd);
                 menuItem.Enabled = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8228);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidShowOptions);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.ShowOptions), cmd);
                 menuItem.Enabled = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8196);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidCompareLocal);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.StartCompareLocalProjects), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8195);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidCompareRemote);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.StartCompareRemoteProjects), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8199);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidResetLocalTimes);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.ActiveProjResetLocalTimes), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8200);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidEditDeployConfig);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.EditDeployConfig), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
                 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8213);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidToggleAutoUncheck);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.ToggleAutoUncheck), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8214);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidAddDeployConfig);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.EditDeployConfig), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 308);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.IDM_MainMenu);
                 menuItem = DefineCommandHandler(new EventHandler(this.DoNothing), cmd);
                 menuItem.Visible = false;
 
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8210);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidActiveWapItem);
                 // A QueryStatus handler is passed here so the menu item's state is decided each
                 // time the menu is shown, not only at definition.
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.StartUploadSelectedItems), cmd, new EventHandler(Stons.SolutionControl.QueryStatusMenuItem));
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8225);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidUploadActiveItem);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.StartUploadSelectedItems), cmd, new EventHandler(Stons.SolutionControl.QueryStatusMenuItem));
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8243);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidWindowWapProjContext);
                 menuItem = DefineCommandHandler(new EventHandler(this.CreateOrShowDispatchWindow), cmd, new EventHandler(Stons.SolutionControl.QueryStatusWAPProjectItem));
                 menuItem.Visible = false;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8197);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidRefresh);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.RefreshSolution), cmd);
                 menuItem.Enabled = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8194);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidUploadItems);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.StartUploadCheckedItems), cmd);
                 menuItem.Enabled = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8212);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidChangeViewLinear);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.ToggleLinearView), cmd);
                 menuItem.Enabled = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8201);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidStop);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.StopThread), cmd);
                 menuItem.Visible = false;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8242);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidShowSolEx);
                 menuItem = DefineCommandHandler(new EventHandler(this.ShowSolutionExplorer), cmd);
                 menuItem.Visible = true;
                 menuItem.Enabled = true;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8232);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidDeleteRemote);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.DeleteRemoteProjectItems), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8230);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidDownloadRemote);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.DownloadRemoteProjectItems), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8231);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidRenameRemote);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.BeginRenameRemoteProjectItem), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8229);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidRefreshRemote);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.RefreshRemoteProject), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8233);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidShowRemote);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.ShowRemoteProjectItems), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 
-                cmd = new CommandID(GuidsList.guidClientCmdSet, 8240);
+                cmd = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.cmdidHideRemote);
                 menuItem = DefineCommandHandler(new EventHandler(Stons.SolutionControl.HideRemoteProjectItems), cmd);
                 menuItem.Visible = Stons.LicenseManager.IsLicensed;
 

@@ -40,7 +40,7 @@ namespace TalleZa.Packages.Dispatch
         // the strip being 16x16.
         this.BitmapResourceID = 301;
         this.BitmapIndex = 0;
-        this.ToolBar = new CommandID(GuidsList.guidClientCmdSet, 257);
+        this.ToolBar = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.IDM_PaneToolbar);
         this.ToolBarLocation = (int)VSTWT_LOCATION.VSTWT_TOP;
 
         control = new SolutionControl();
@@ -149,9 +149,9 @@ namespace TalleZa.Packages.Dispatch
 
     internal void DisplayContextMenu() {
       try {
-        // Command 8200 is used as the sign that the menu commands have been set up; without it no
-        // menu is shown.
-        if (Stons.MenuCommands == null || !Stons.MenuCommands.ContainsKey(8200))
+        // The edit-config command is the sign that the menu commands have been set up; without
+        // it no menu is shown.
+        if (Stons.MenuCommands == null || !Stons.MenuCommands.ContainsKey(PkgCmdId.cmdidEditDeployConfig))
           return;
 
         Point pt = System.Windows.Forms.Cursor.Position;
@@ -169,47 +169,47 @@ namespace TalleZa.Packages.Dispatch
 
     /// <summary>
     /// Sets the visibility, check state and captions of the menu commands for the selection, then
-    /// shows menu 259 at pt. Returns false when no menu is shown.
+    /// shows the tree's context menu at pt. Returns false when no menu is shown.
     /// </summary>
     internal bool ShowProjectContextMenu(ProjectItemNode selectedNode, Point pt) {
-      CommandID commandID = new CommandID(GuidsList.guidClientCmdSet, 259);
+      CommandID commandID = new CommandID(GuidsList.guidClientCmdSet, PkgCmdId.IDM_TreeContextProject);
 
       bool show = true;
       List<TreeNode> selectedNodes = this.ToolWindowControl.SolutionTree.SelectedNodesNow();
 
       // A selected project allows only one selected node; its deploy commands depend on whether it
-      // has a deploy configuration, and 8214 shows only when it has none.
+      // has a deploy configuration, and Add Deploy Config shows only when it has none.
       if (this.ToolWindowControl.IsProjectSelected()) {
         if (selectedNodes.Count > 1)
           return false;
 
         bool config = this.ToolWindowControl.SelectedProject.DeployConfig != null;
-        Stons.MenuCommands[8199].Visible = config;
-        Stons.MenuCommands[8196].Visible = config;
-        Stons.MenuCommands[8195].Visible = config;
+        Stons.MenuCommands[PkgCmdId.cmdidResetLocalTimes].Visible = config;
+        Stons.MenuCommands[PkgCmdId.cmdidCompareLocal].Visible = config;
+        Stons.MenuCommands[PkgCmdId.cmdidCompareRemote].Visible = config;
 
         // toggling the uncheck-on-upload feature for files on a project
-        Stons.MenuCommands[8213].Visible = config;
-        Stons.MenuCommands[8200].Visible = config;
-        Stons.MenuCommands[8229].Visible = config;
-        Stons.MenuCommands[8233].Visible = config;
-        Stons.MenuCommands[8240].Visible = config;
-        Stons.MenuCommands[8214].Visible = !config;
+        Stons.MenuCommands[PkgCmdId.cmdidToggleAutoUncheck].Visible = config;
+        Stons.MenuCommands[PkgCmdId.cmdidEditDeployConfig].Visible = config;
+        Stons.MenuCommands[PkgCmdId.cmdidRefreshRemote].Visible = config;
+        Stons.MenuCommands[PkgCmdId.cmdidShowRemote].Visible = config;
+        Stons.MenuCommands[PkgCmdId.cmdidHideRemote].Visible = config;
+        Stons.MenuCommands[PkgCmdId.cmdidAddDeployConfig].Visible = !config;
         if (config) {
           bool uploaded = this.ToolWindowControl.SelectedProject.DeployConfig.UncheckUploadedFiles;
-          Stons.MenuCommands[8213].Checked = uploaded;
-          // 8229 and 8240 are shown when the remote item is visible, and 8233 when it is hidden,
+          Stons.MenuCommands[PkgCmdId.cmdidToggleAutoUncheck].Checked = uploaded;
+          // Refresh and Hide are shown when the remote item is visible, and Show when it is hidden,
           // so only one side of the show/hide toggle appears.
-          Stons.MenuCommands[8229].Visible = selectedNode.RemoteItem.Visible;
-          Stons.MenuCommands[8240].Visible = selectedNode.RemoteItem.Visible;
-          Stons.MenuCommands[8233].Visible = !selectedNode.RemoteItem.Visible;
+          Stons.MenuCommands[PkgCmdId.cmdidRefreshRemote].Visible = selectedNode.RemoteItem.Visible;
+          Stons.MenuCommands[PkgCmdId.cmdidHideRemote].Visible = selectedNode.RemoteItem.Visible;
+          Stons.MenuCommands[PkgCmdId.cmdidShowRemote].Visible = !selectedNode.RemoteItem.Visible;
         }
       }
       else {
-        Stons.MenuCommands[8214].Visible = false;
-        Stons.MenuCommands[8200].Visible = false;
-        Stons.MenuCommands[8199].Visible = false;
-        Stons.MenuCommands[8213].Visible = false;
+        Stons.MenuCommands[PkgCmdId.cmdidAddDeployConfig].Visible = false;
+        Stons.MenuCommands[PkgCmdId.cmdidEditDeployConfig].Visible = false;
+        Stons.MenuCommands[PkgCmdId.cmdidResetLocalTimes].Visible = false;
+        Stons.MenuCommands[PkgCmdId.cmdidToggleAutoUncheck].Visible = false;
 
         if (selectedNode.ItemType == ProjectItemType.File || selectedNode.ItemType == ProjectItemType.Directory) {
           // For files the main group is hidden, but the menu may still open for the remote-items
@@ -219,19 +219,19 @@ namespace TalleZa.Packages.Dispatch
             bool nodeExistsLocally = selectedNode.RemoteItem.ItemStatus != ItemStatus.ExistsRemotelyNotLocally;
             // Visibility toggles are offered only for a single directory.
             bool multiNodesSelected = selectedNodes.Count > 1;
-            Stons.MenuCommands[8196].Visible = nodeExistsLocally;
-            Stons.MenuCommands[8195].Visible = nodeExistsLocally;
-            Stons.MenuCommands[8229].Visible = selectedNode.RemoteItem.Visible && !multiNodesSelected;
-            Stons.MenuCommands[8240].Visible = selectedNode.RemoteItem.Visible && !multiNodesSelected;
-            Stons.MenuCommands[8233].Visible = !selectedNode.RemoteItem.Visible && !multiNodesSelected;
+            Stons.MenuCommands[PkgCmdId.cmdidCompareLocal].Visible = nodeExistsLocally;
+            Stons.MenuCommands[PkgCmdId.cmdidCompareRemote].Visible = nodeExistsLocally;
+            Stons.MenuCommands[PkgCmdId.cmdidRefreshRemote].Visible = selectedNode.RemoteItem.Visible && !multiNodesSelected;
+            Stons.MenuCommands[PkgCmdId.cmdidHideRemote].Visible = selectedNode.RemoteItem.Visible && !multiNodesSelected;
+            Stons.MenuCommands[PkgCmdId.cmdidShowRemote].Visible = !selectedNode.RemoteItem.Visible && !multiNodesSelected;
             show = true;
           }
           else { // this is a file item
-            Stons.MenuCommands[8196].Visible = false;
-            Stons.MenuCommands[8195].Visible = false;
-            Stons.MenuCommands[8233].Visible = false;
-            Stons.MenuCommands[8229].Visible = false;
-            Stons.MenuCommands[8240].Visible = false;
+            Stons.MenuCommands[PkgCmdId.cmdidCompareLocal].Visible = false;
+            Stons.MenuCommands[PkgCmdId.cmdidCompareRemote].Visible = false;
+            Stons.MenuCommands[PkgCmdId.cmdidShowRemote].Visible = false;
+            Stons.MenuCommands[PkgCmdId.cmdidRefreshRemote].Visible = false;
+            Stons.MenuCommands[PkgCmdId.cmdidHideRemote].Visible = false;
           }
         }
         else { // this is a folder
@@ -242,14 +242,14 @@ namespace TalleZa.Packages.Dispatch
           bool configExists = Stons.SolutionControl.ConfiguredProjectExists();
 
           // toggling remote item visibility disabled on non-project nodes and the remote item order (use the project settings form)
-          Stons.MenuCommands[8233].Visible = false;
-          Stons.MenuCommands[8229].Visible = false;
-          Stons.MenuCommands[8240].Visible = false;
+          Stons.MenuCommands[PkgCmdId.cmdidShowRemote].Visible = false;
+          Stons.MenuCommands[PkgCmdId.cmdidRefreshRemote].Visible = false;
+          Stons.MenuCommands[PkgCmdId.cmdidHideRemote].Visible = false;
 
           // only provide for uploading and downloading (entire project zip, or clean uploads) if
           // the selected folder is in a project with a deployment configuration
-          Stons.MenuCommands[8196].Visible = configExists;
-          Stons.MenuCommands[8195].Visible = configExists;
+          Stons.MenuCommands[PkgCmdId.cmdidCompareLocal].Visible = configExists;
+          Stons.MenuCommands[PkgCmdId.cmdidCompareRemote].Visible = configExists;
           show = configExists;
         }
       }
@@ -280,15 +280,15 @@ namespace TalleZa.Packages.Dispatch
 
       // Captions are singular for a single leaf node and plural otherwise.
       if (selectedNodes.Count == 1 && selectedNodes[0].Nodes.Count == 0) { // just one node without children
-        Stons.MenuCommands[8231].Visible = true;
-        Stons.MenuCommands[8230].Text = "Download Remote Item";
-        Stons.MenuCommands[8232].Text = "Delete Remote Item";
+        Stons.MenuCommands[PkgCmdId.cmdidRenameRemote].Visible = true;
+        Stons.MenuCommands[PkgCmdId.cmdidDownloadRemote].Text = "Download Remote Item";
+        Stons.MenuCommands[PkgCmdId.cmdidDeleteRemote].Text = "Delete Remote Item";
       }
       else {
-        Stons.MenuCommands[8230].Text = "Download Remote Items";
-        Stons.MenuCommands[8232].Text = "Delete Remote Items";
-        // 8231 is set here and set again below, and only the later value takes effect.
-        Stons.MenuCommands[8231].Visible = false;
+        Stons.MenuCommands[PkgCmdId.cmdidDownloadRemote].Text = "Download Remote Items";
+        Stons.MenuCommands[PkgCmdId.cmdidDeleteRemote].Text = "Delete Remote Items";
+        // Rename is set here and set again below, and only the later value takes effect.
+        Stons.MenuCommands[PkgCmdId.cmdidRenameRemote].Visible = false;
       }
 
       bool projectSelected = ToolWindowControl.IsProjectSelected();
@@ -300,9 +300,9 @@ namespace TalleZa.Packages.Dispatch
       }
 
       // Remote delete is never offered for a project node.
-      Stons.MenuCommands[8232].Visible = show && !projectSelected;
-      Stons.MenuCommands[8230].Visible = show && configured;
-      Stons.MenuCommands[8231].Visible = show && !projectSelected && selectedNodes.Count == 1;
+      Stons.MenuCommands[PkgCmdId.cmdidDeleteRemote].Visible = show && !projectSelected;
+      Stons.MenuCommands[PkgCmdId.cmdidDownloadRemote].Visible = show && configured;
+      Stons.MenuCommands[PkgCmdId.cmdidRenameRemote].Visible = show && !projectSelected && selectedNodes.Count == 1;
 
       return show;
     }

@@ -39,22 +39,22 @@ namespace TalleZa.Packages.Dispatch {
     return;
 
    try {
-    if (Stons.MenuCommands.ContainsKey(308)) {
-     Stons.MenuCommands[308].Visible = visible;
+    if (Stons.MenuCommands.ContainsKey(PkgCmdId.IDM_MainMenu)) {
+     Stons.MenuCommands[PkgCmdId.IDM_MainMenu].Visible = visible;
     }
    } catch (Exception) { //a bug with VS2005 mistakenly shows the menu commands without checking if the package is loaded
    }
 
-   if (Stons.MenuCommands.ContainsKey(8193)) {
-    Stons.MenuCommands[8193].Visible = visible;
-    Stons.MenuCommands[8243].Visible = visible;
+   if (Stons.MenuCommands.ContainsKey(PkgCmdId.cmdidWindowWebProjContext)) {
+    Stons.MenuCommands[PkgCmdId.cmdidWindowWebProjContext].Visible = visible;
+    Stons.MenuCommands[PkgCmdId.cmdidWindowWapProjContext].Visible = visible;
 
     // The Solution Explorer toolbar icon follows the visibility only when the setting allows it;
     // otherwise it stays hidden.
     if (Stons.Settings.ShowSolExToolbarIcon)
-     Stons.MenuCommands[8241].Visible = visible;
+     Stons.MenuCommands[PkgCmdId.cmdidWindowToolbar].Visible = visible;
     else
-     Stons.MenuCommands[8241].Visible = false;
+     Stons.MenuCommands[PkgCmdId.cmdidWindowToolbar].Visible = false;
    }
 
 

@@ -22,14 +22,15 @@ namespace TalleZa.Packages.Dispatch
         /// Image list index of the project icon, after the PresetIcons.
         /// </summary>
         private const int ProjectIconIndex = 3;
-        private const int RefreshCommand = 8197;
-        private const int LinearViewCommand = 8212;
-        private const int StopCommand = 8201;
         /// <summary>
         /// Upload, compare with server, compare with last upload and linear view: useful only with
         /// a configured project.
         /// </summary>
-        private static readonly int[] ToolbarCommands = { 8194, 8195, 8196, LinearViewCommand };
+        private static readonly int[] ToolbarCommands =
+        {
+            PkgCmdId.cmdidUploadItems, PkgCmdId.cmdidCompareRemote, PkgCmdId.cmdidCompareLocal,
+            PkgCmdId.cmdidChangeViewLinear
+        };
 
         private readonly List<ProjectNode> projectNodes = new List<ProjectNode>();
         /// <summary>
@@ -472,9 +473,9 @@ namespace TalleZa.Packages.Dispatch
         {
             ToggleToolbarEnabled(!busy && ConfiguredProjectExists());
             OleMenuCommand command;
-            if (Stons.MenuCommands.TryGetValue(RefreshCommand, out command))
+            if (Stons.MenuCommands.TryGetValue(PkgCmdId.cmdidRefresh, out command))
                 command.Enabled = !busy;
-            if (Stons.MenuCommands.TryGetValue(StopCommand, out command))
+            if (Stons.MenuCommands.TryGetValue(PkgCmdId.cmdidStop, out command))
                 command.Visible = busy;
             this.solutionTree.Enabled = !busy;
 
@@ -871,7 +872,7 @@ namespace TalleZa.Packages.Dispatch
         {
             this.splitContainer.Panel2Collapsed = !show;
             OleMenuCommand command;
-            if (Stons.MenuCommands.TryGetValue(LinearViewCommand, out command))
+            if (Stons.MenuCommands.TryGetValue(PkgCmdId.cmdidChangeViewLinear, out command))
                 command.Checked = show;
         }
 
