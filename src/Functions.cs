@@ -175,8 +175,7 @@ namespace TalleZa.Packages.Dispatch {
 
   
   public static string AbsoluteProjectItemPath(string relItemPath, string projPath) {
-   string focusPath = System.IO.Path.Combine(projPath, relItemPath.TrimStart("\\".ToCharArray()));
-   return focusPath;
+   return System.IO.Path.Combine(projPath, relItemPath.TrimStart("\\".ToCharArray()));
   }
 
   
@@ -975,24 +974,22 @@ namespace TalleZa.Packages.Dispatch {
 
     Match match = regex.Match(contents);
     int diff = 0;
-    int capA = lookFor.Length;
-    int capB = replaceWith.Length;
     // Each replacement shifts later match positions by this amount; for example replacing "ab"
     // with "xyz" moves each following match by 1.
-    int areDiff = capB - capA;
+    int lengthChange = replaceWith.Length - lookFor.Length;
 
     if (match.Success) {
      Trace("replacing string");
-     StringBuilder k = new StringBuilder(contents);
+     StringBuilder output = new StringBuilder(contents);
      do {
-      k.Remove(match.Index + diff, match.Length);
-      k.Insert(match.Index + diff, replaceWith);
-      diff += areDiff;
+      output.Remove(match.Index + diff, match.Length);
+      output.Insert(match.Index + diff, replaceWith);
+      diff += lengthChange;
       match = match.NextMatch();
      } while (match.Success);
 
      using (TextWriter writer = File.CreateText(filePath)) {
-      writer.Write(k.ToString());
+      writer.Write(output.ToString());
      }
 
      TalleZa.Packages.Dispatch.Functions.Trace(" - done...");

@@ -176,7 +176,6 @@ namespace TalleZa.Packages.Dispatch
 
                 DirectoryInfo dirInfo = new DirectoryInfo(this.ProjectPath);
 
-                DirectoryInfo projectDirInfo = new DirectoryInfo(this.ProjectPath);
                 // A reload reuses the existing root and clears its children; the root goes back
                 // into the cache that was just cleared.
                 if (this.root != null)
@@ -188,7 +187,7 @@ namespace TalleZa.Packages.Dispatch
 
                 else
                 {
-                    this.root = new ProjectItemNode(projectDirInfo.Name, this.SolutionControl.GetIconIndex("projecticonnode"));
+                    this.root = new ProjectItemNode(dirInfo.Name, this.SolutionControl.GetIconIndex("projecticonnode"));
                     this.root.DirectoryInfo = dirInfo;
                     this.root.LocalPath = dirInfo.FullName;
                     this.root.ItemType = ProjectItemType.Project;
@@ -631,14 +630,14 @@ namespace TalleZa.Packages.Dispatch
                                                {
                                                    if (Functions.IsUnderNode(node, childNode.LocalPath.ToLower()))
                                                    {
-                                                       TreeNodeState node_state = new TreeNodeState();
-                                                       node_state.Checked =
+                                                       TreeNodeState nodeState = new TreeNodeState();
+                                                       nodeState.Checked =
                                                            childNode.StateImageIndex == SolutionControl.SolutionTree.StateCheckBoxChecked;
-                                                       node_state.Expanded = childNode.IsExpanded;
-                                                       node_state.Selected = SolutionControl.SolutionTree.SelectedNodes.Contains(childNode);
-                                                       node_state.RemoteItem = childNode.RemoteItem.Clone();
+                                                       nodeState.Expanded = childNode.IsExpanded;
+                                                       nodeState.Selected = SolutionControl.SolutionTree.SelectedNodes.Contains(childNode);
+                                                       nodeState.RemoteItem = childNode.RemoteItem.Clone();
 
-                                                       list.Add(childNode.LocalPath.ToLower(), node_state);
+                                                       list.Add(childNode.LocalPath.ToLower(), nodeState);
                                                    }
                                                }
                                            }));
@@ -1008,8 +1007,7 @@ namespace TalleZa.Packages.Dispatch
         private string ReplaceEndOfFile(string file, string oldEnd, string newEnd)
         {
             // file must end with oldEnd, as GetTwinParent checks before calling.
-            string ret = file.Substring(0, file.Length - oldEnd.Length) + newEnd;
-            return ret;
+            return file.Substring(0, file.Length - oldEnd.Length) + newEnd;
         }
 
         public bool DoIgnore(string path)
@@ -1093,23 +1091,19 @@ namespace TalleZa.Packages.Dispatch
             if (relItemPath.StartsWith("\\"))
                 relItemPath = relItemPath.Substring(1);
 
-            string abs = Path.Combine(this.DeployConfig.LocalMonitorPath, relItemPath).ToLower();
-            return abs;
+            return Path.Combine(this.DeployConfig.LocalMonitorPath, relItemPath).ToLower();
         }
 
         private string GetRelativeProjectItemPathLocal(string itemPath)
         {
             // "c:\site\css\a.css" gives "\css\a.css", leading backslash kept, which is the form
             // the upload log keys use.
-            string rel = Functions.TrimStart(itemPath, this.deployConfig.LocalMonitorPath);
-            return rel;
+            return Functions.TrimStart(itemPath, this.deployConfig.LocalMonitorPath);
         }
 
         private string GetRelativeProjectItemPathRemote(string itemPath)
         {
-            string rel = Functions.TrimStart(itemPath, this.DeployConfig.FtpRemotePath);
-
-            return rel;
+            return Functions.TrimStart(itemPath, this.DeployConfig.FtpRemotePath);
         }
 
         #endregion
@@ -1241,7 +1235,6 @@ namespace TalleZa.Packages.Dispatch
                 // throws, and 0 for an empty list or a failed connection check. The client is
                 // closed on every exit, including the empty list.
                 int result = 0;
-                bool success;
 
                 if (list.Count == 0)
                 {
@@ -1268,8 +1261,7 @@ namespace TalleZa.Packages.Dispatch
                 {
                     this.solutionControl.UpdateStatus("Connecting to server...", -1);
 
-                    success = UploadFiles(list);
-                    result = success ? 100 : 3;
+                    result = UploadFiles(list) ? 100 : 3;
                 }
 
                 SolutionControl.Invoke(new MethodInvoker(delegate() { this.solutionControl.StatusBar.Visible = false; }));
@@ -1289,9 +1281,7 @@ namespace TalleZa.Packages.Dispatch
 
         public int UploadCheckedItems()
         {
-            List<string> overrideList = GetCheckedFiles();
-
-            return EnsureFTPAndUpload(overrideList);
+            return EnsureFTPAndUpload(GetCheckedFiles());
         }
 
         private List<StringReplacement> GetReplacements(string path)
@@ -1420,16 +1410,16 @@ namespace TalleZa.Packages.Dispatch
             // is unchecked. The root is of type Project and is never unchecked here.
             if (node.ItemType == ProjectItemType.Directory)
             {
-                bool msgItemFound = false;
+                bool localItemFound = false;
                 foreach (ProjectItemNode subNode in node.Nodes)
                 {
                     if (subNode.RemoteItem.ItemStatus != ItemStatus.ExistsRemotelyNotLocally)
                     {
-                        msgItemFound = true;
+                        localItemFound = true;
                         break;
                     }
                 }
-                if (!msgItemFound)
+                if (!localItemFound)
                 {
                     SolutionControl.UpdateNodeChecked(node, false);
                 }
@@ -1491,7 +1481,7 @@ namespace TalleZa.Packages.Dispatch
                 Functions.TraceLine();
                 Functions.TraceLine("Comparing last modified date against remote file system");
 
-                ArrayList checkedFiles = new ArrayList();
+                ArrayList nodesToUncheck = new ArrayList();
 
                 this.solutionControl.UpdateStatus("Verifying ftp settings...");
                 SolutionControl.Invoke(new MethodInvoker(delegate { SolutionControl.SolutionTree.AutoCheckChildren = false; } ));
@@ -1504,21 +1494,19 @@ namespace TalleZa.Packages.Dispatch
                 this.solutionControl.UpdateStatus("Connecting to server...");
 
                 
-                ArrayList cusNodesToUncheck = new ArrayList();
+                ArrayList checkedFiles = new ArrayList();
                 
-                // The callee's checkedFiles and nodesToUncheck parameters receive
-                // cusNodesToUncheck and checkedFiles, in that order. So the local checkedFiles
-                // ends up holding the nodes the scan found up to date or remote-only, and the loop
-                // below checks every other local file under baseNode.
+                // nodesToUncheck ends up holding the nodes the scan found up to date or
+                // remote-only, and the loop below checks every other local file under baseNode.
                 string p = GetRemoteFromLocalPath(baseNode.LocalPath, true);
-                CheckModifiedFilesRecursiveRemote(p, cusNodesToUncheck, checkedFiles);
+                CheckModifiedFilesRecursiveRemote(p, checkedFiles, nodesToUncheck);
 
                 SolutionControl.Invoke(new MethodInvoker(delegate { SolutionControl.SolutionTree.BeginUpdate(); } ));
 
                 foreach (ProjectItemNode node in NodeCache.Values)
                 {
                     // check all local files which haven't been found as up to date
-                    if (!checkedFiles.Contains(node) && node.ItemType == ProjectItemType.File &&
+                    if (!nodesToUncheck.Contains(node) && node.ItemType == ProjectItemType.File &&
                         node.LocalPath.ToLower().StartsWith(baseNode.LocalPath.ToLower()) &&
                         node.RemoteItem.ItemStatus != ItemStatus.ExistsRemotelyNotLocally)
                     {
@@ -1912,8 +1900,8 @@ namespace TalleZa.Packages.Dispatch
 
                     // The log entry is only written in memory here; UploadFiles saves the config
                     // when it finishes.
-                    string lnkStr = GetRelativeProjectItemPathLocal(localPath).ToLower();
-                    LogFileUpload(lnkStr); 
+                    string relPath = GetRelativeProjectItemPathLocal(localPath).ToLower();
+                    LogFileUpload(relPath); 
                 }
                 catch (Exception ex)
                 {
@@ -2812,7 +2800,7 @@ namespace TalleZa.Packages.Dispatch
                     return;
                 }
 
-                Dictionary<string, bool> errorList = new Dictionary<string, bool>();
+                Dictionary<string, bool> downloadList = new Dictionary<string, bool>();
                 int successCount = 0;
                 int failCount = 0;
                 int totalCount = 0;
@@ -2823,11 +2811,11 @@ namespace TalleZa.Packages.Dispatch
                     if (n == null)
                         return;
 
-                    GetAllRemotePathsRecursive(n, errorList);
+                    GetAllRemotePathsRecursive(n, downloadList);
                 }
 
                 // Only files count toward the total; folders are processed but not counted.
-                foreach(KeyValuePair<string, bool> kvp in errorList)
+                foreach(KeyValuePair<string, bool> kvp in downloadList)
                 {
                     ProjectItemNode pi = nodeCache[kvp.Key];
                     if (pi.ItemType == ProjectItemType.File)
@@ -2836,9 +2824,9 @@ namespace TalleZa.Packages.Dispatch
                     }
                     
                 }
-                // errorList keeps the order GetAllRemotePathsRecursive gave it, which adds a
+                // downloadList keeps the order GetAllRemotePathsRecursive gave it, which adds a
                 // folder before its contents, so each local folder exists before its files arrive.
-                foreach (KeyValuePair<string, bool> kvp in errorList)
+                foreach (KeyValuePair<string, bool> kvp in downloadList)
                 {
                     if (!nodeCache.ContainsKey(kvp.Key))
                     {
