@@ -239,7 +239,7 @@ namespace TalleZa.Packages.Dispatch
                 if (diff.Days >= 1)
                 {
                     ThreadStart threadStart = new ThreadStart(
-                        new MethodInvoker(() =>
+                        () =>
                         {
                             // Delays the check by 60000 ms, one minute, on a separate thread so
                             // the update check does not compete with Visual Studio startup. The
@@ -247,7 +247,7 @@ namespace TalleZa.Packages.Dispatch
                             // until the sleep and check finish.
                             System.Threading.Thread.Sleep(60000); // Wait a minute to not overwhelm VS startup
                             Functions.CheckForUpdate(true);
-                        }));
+                        });
                     System.Threading.Thread updateThread = new System.Threading.Thread(threadStart);
                     updateThread.Start();
 

@@ -127,7 +127,7 @@ namespace TalleZa.Packages.Dispatch
 
     OleMenuCommand DefineCommandHandler(EventHandler handler, CommandID id) {
       try {
-        DispatchPackage package = ((DispatchPackage)this.Package);
+        DispatchPackage package = (DispatchPackage)this.Package;
         OleMenuCommand mc = package.DefineCommandHandler(handler, id);
         // When the package returns no command, the pane's command service is left unchanged.
         if (mc == null)

@@ -23,7 +23,6 @@ using System.Reflection;
 using Microsoft.Win32;
 using TalleZa.Library;
 using TalleZa.Packages.Dispatch;
-using EnvDTE;
 using Microsoft.VisualStudio.Shell;
 
 
@@ -246,10 +245,10 @@ namespace TalleZa.Packages.Dispatch {
      if (key != null)
       form.SetException(key, e);
 
-     if (TalleZa.Packages.Dispatch.Stons.Settings.AutoSubmitErrorReports && e != null) {
+     if (Stons.Settings.AutoSubmitErrorReports && e != null) {
       // The license key stands in for the email when none is set.
-      string bugReportEmail = String.IsNullOrEmpty(TalleZa.Packages.Dispatch.Stons.Settings.BugReportEmail) ? TalleZa.Packages.Dispatch.Stons.Settings.LicenseKey : TalleZa.Packages.Dispatch.Stons.Settings.BugReportEmail;
-      form.SendBugReport(TalleZa.Packages.Dispatch.Stons.Settings.BugReportName, bugReportEmail, true);
+      string bugReportEmail = String.IsNullOrEmpty(Stons.Settings.BugReportEmail) ? Stons.Settings.LicenseKey : Stons.Settings.BugReportEmail;
+      form.SendBugReport(Stons.Settings.BugReportName, bugReportEmail, true);
      }
      else {
       form.ShowDialog();
@@ -433,7 +432,7 @@ namespace TalleZa.Packages.Dispatch {
   #region Functions - tracing
   internal static void Trace(string msg) {
    if (Stons.OutputPane != null)
-    Stons.OutputPane.OutputString(msg.ToString());
+    Stons.OutputPane.OutputString(msg);
   }
   internal static void TraceLine() {
    TraceLine("");
@@ -526,7 +525,7 @@ namespace TalleZa.Packages.Dispatch {
 
   public static void ShowOptions() {
    try {
-    TalleZa.Packages.Dispatch.Stons.Dte.ExecuteCommand("Tools.Options", "37A112A2-EB69-4f8f-AF35-5D90FCA409E5");
+    Stons.Dte.ExecuteCommand("Tools.Options", "37A112A2-EB69-4f8f-AF35-5D90FCA409E5");
    }
    catch (Exception) { }
   }
@@ -535,7 +534,7 @@ namespace TalleZa.Packages.Dispatch {
 
    List<EnvDTE.Project> output = new List<EnvDTE.Project>();
 
-   foreach (EnvDTE.Project p in TalleZa.Packages.Dispatch.Stons.Dte.Solution.Projects) {
+   foreach (EnvDTE.Project p in Stons.Dte.Solution.Projects) {
     if (Functions.GetWebProjectType(p) != WebProjectType.Unknown)
      output.Add(p);
    }//end foreach project in solution
@@ -992,7 +991,7 @@ namespace TalleZa.Packages.Dispatch {
       writer.Write(output.ToString());
      }
 
-     TalleZa.Packages.Dispatch.Functions.Trace(" - done...");
+     Functions.Trace(" - done...");
      success = true;
     }
     else {
@@ -1000,8 +999,8 @@ namespace TalleZa.Packages.Dispatch {
     }
    }
    catch (Exception e) {
-    TalleZa.Packages.Dispatch.Functions.Trace(" - failed");
-    TalleZa.Packages.Dispatch.Functions.TraceError("Replace in file", e, true);
+    Functions.Trace(" - failed");
+    Functions.TraceError("Replace in file", e, true);
     success = false;
    }
 

@@ -224,7 +224,7 @@ namespace TalleZa.Packages.Dispatch
                 string path = directoryInfo.FullName.TrimEnd("\\".ToCharArray()) + "\\";
                 if ((!DoIgnore(path) && !IsHidden(directoryInfo.FullName)))
                 {
-                    ProjectItemNode newParentNode = AddItemNode(parent, directoryInfo.FullName, ProjectItemType.Directory, (RemoteItem) null);
+                    ProjectItemNode newParentNode = AddItemNode(parent, directoryInfo.FullName, ProjectItemType.Directory, null);
                     AddChildNodes(newParentNode);
                 }
             }
@@ -235,7 +235,7 @@ namespace TalleZa.Packages.Dispatch
             {
                 if (!DoIgnore(fileInfo.FullName) && !IsHidden(fileInfo.FullName))
                 {
-                    AddItemNode(parent, fileInfo.FullName, ProjectItemType.File, (RemoteItem) null);
+                    AddItemNode(parent, fileInfo.FullName, ProjectItemType.File, null);
                 }
             }
         }

@@ -17,7 +17,7 @@ namespace TalleZa.Packages.Dispatch
 			monitorSelection = (IVsMonitorSelection) (serviceProvider.GetService(typeof(SVsShellMonitorSelection)));
 			// The cookie returned here is required by Dispose to unsubscribe; losing it leaves the
 			// shell calling into this object.
-			monitorSelection.AdviseSelectionEvents((IVsSelectionEvents) this, out dwCookie);
+			monitorSelection.AdviseSelectionEvents(this, out dwCookie);
 		}
 
 		public void Dispose() 
