@@ -470,8 +470,8 @@ namespace TalleZa.Packages.Dispatch {
     return;
 
    try {
-    Exception e2 = TalleZa.Library.Functions.GetDeepestException(e);
-    string err = e2.ToString();
+    Exception deepestEx = TalleZa.Library.Functions.GetDeepestException(e);
+    string err = deepestEx.ToString();
     // The section name, when given, heads the trace as "@section:" on its own line and is also the
     // key passed to the bug report.
     section = section == null ? "" : "@" + section + ":" + Environment.NewLine;
@@ -928,7 +928,7 @@ namespace TalleZa.Packages.Dispatch {
 
 
 
-  internal static void FocusToolWindw() {
+  internal static void FocusToolWindow() {
    try {
     IVsWindowFrame windowFrame = Stons.ToolWindowPane.Frame as IVsWindowFrame;
     int onScreen;
@@ -1022,10 +1022,10 @@ namespace TalleZa.Packages.Dispatch {
   /// </summary>
   internal static string CombineRemotePaths(string pre, string post) {
    string path = pre + "/" + post;
-   return FixRemoteWac(path).Replace("//", "/");
+   return FixRemoteSlashes(path).Replace("//", "/");
   }
 
-  private static string FixRemoteWac(string fp) {
+  private static string FixRemoteSlashes(string fp) {
    return fp.Replace("\\", "/").Replace("//", "/");
   }
 
