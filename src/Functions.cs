@@ -451,7 +451,7 @@ namespace TalleZa.Packages.Dispatch {
 
   internal static void TraceLine(string msg) {
    // A timestamp is added only to non-blank lines, so TraceLine() just emits a newline.
-   string timeStamp = (Stons.Settings != null && Stons.Settings.ShowTimeStampOutput && msg.Trim() != string.Empty) ? DateTime.Now.ToString() + " - " : string.Empty; ;
+   string timeStamp = (Stons.Settings != null && Stons.Settings.ShowTimeStampOutput && msg.Trim() != string.Empty) ? DateTime.Now.ToString() + " - " : string.Empty;
    Trace(System.Environment.NewLine + timeStamp + msg);
   }
 

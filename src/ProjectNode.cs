@@ -3283,14 +3283,14 @@ namespace TalleZa.Packages.Dispatch
                                                        }));
                     if (Functions.ValidateFtpMessage(ex.Message, FtpMessage.ItemExists))
                     {
-                        string msg = string.Format("An item already exists with that name.");
+                        string msg = "An item already exists with that name.";
                         MessageBox.Show(msg, "Dispatch Rename Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         Functions.Trace("failed - " + msg);
                         return;
                     }
                     if (Functions.ValidateFtpMessage(ex.Message, FtpMessage.ItemInUse))
                     {
-                        string msg = string.Format("The item you are trying to rename is being used by another process.");
+                        string msg = "The item you are trying to rename is being used by another process.";
                         Functions.Trace("failed - " + msg);
                         MessageBox.Show(msg,"Rename Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
